@@ -70,7 +70,7 @@ public class BlockBehaviorSmokeWisps : BlockBehavior
     /// Looked up lazily on the first tick and then reused; it stays null and is retried on each
     /// tick while the mod system or its wisps are absent.
     /// </summary>
-    SmokeWispSourceTracker sourceTracker;
+    SmokeWispSightings sourceTracker;
 
     public BlockBehaviorSmokeWisps(Block block) : base(block) { }
 
@@ -102,12 +102,12 @@ public class BlockBehaviorSmokeWisps : BlockBehavior
 
     public override void OnAsyncClientParticleTick(IAsyncParticleManager manager, BlockPos pos, float windAffectednessAtPos, float secondsTicking)
     {
-        sourceTracker ??= capi?.ModLoader.GetModSystem<SphereParticleSystem>(true)?.Wisps?.SourceTracker;
+        sourceTracker ??= capi?.ModLoader.GetModSystem<SphereParticleSystem>(true)?.Wisps?.Sightings;
         if (sourceTracker is null) return;
 
         // The key is built from the position, so a block ticked again refreshes its existing entry
         // rather than adding a second one.
-        long key = SmokeWispSourceTracker.KeyFor(pos.X, pos.InternalY, pos.Z);
+        long key = SmokeWispSightings.KeyFor(pos.X, pos.InternalY, pos.Z);
         long now = Environment.TickCount64;
         // Only when Refresh returns false is a new source built, so the shapes and position copy
         // are made once per entry and not on every tick.

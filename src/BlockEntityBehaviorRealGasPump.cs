@@ -227,7 +227,7 @@ public class BlockEntityBehaviorRealGasPump : BlockEntityBehavior
         var facing = FacingToward(inputLocation, horizontalFacing);
         // 63: all six faces.
         return facing == null ? 63
-            : SmokeCellFaces.FaceBit(facing.Index);
+            : SmokeCellFaces.SealedBit(facing.Index);
     }
 
     /// <summary>True when the block entity has RealSmoke's pump behavior.</summary>

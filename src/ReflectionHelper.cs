@@ -47,6 +47,20 @@ public static class ReflectionHelper
         return null;
     }
 
+    // The first non-null getter over the targets, in order; null when none has the member.
+    public static TGetter? FirstGetter<TGetter>(IEnumerable<object> targets, Func<object, TGetter?> createGetter)
+        where TGetter : class
+    {
+        foreach (var target in targets)
+        {
+            if (createGetter(target) is TGetter getter)
+            {
+                return getter;
+            }
+        }
+        return null;
+    }
+
     public static MethodInfo GetMethod(object target, string name, Type[] parameterTypes)
     {
         if (target == null)

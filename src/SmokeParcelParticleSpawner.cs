@@ -51,7 +51,7 @@ public sealed class SmokeParcelParticleSpawner
   float secondsSinceRoundStart;
   bool isGatheringDone;
   float spawnShare = 1f;
-  SphereParticleDemand? demandPass;
+  SphereParticleEstimate? demandPass;
   int demandPassIndex;
   float demandPassElapsedSeconds;
   uint stagingRevision;
@@ -152,7 +152,7 @@ public sealed class SmokeParcelParticleSpawner
     }
     // A demand pass sums planned spheres over every in-range replica within about one second, then
     // turns the total into the share of spawn rate the live pool can hold.
-    demandPass ??= new SphereParticleDemand(SpawnRate(), cycleSeconds);
+    demandPass ??= new SphereParticleEstimate(SpawnRate(), cycleSeconds);
     if (float.IsFinite(deltaTime) && deltaTime > 0f)
     {
       demandPassElapsedSeconds += deltaTime;
@@ -365,7 +365,7 @@ public sealed class SmokeParcelParticleSpawner
       replica.PositionX, replica.PositionY, replica.PositionZ);
     // Spawn sites are measured once for the largest radius in the batch, so every sphere fits
     // them.
-    var sites = spheres.MeasureSpawnSites(parcelPositionScratch, maximumRadius);
+    var sites = spheres.MeasureSpawnSites(parcelPositionScratch, maximumRadius, plan.SpawnSiteSpacing);
     for (var index = 0; index < count; index++)
     {
       ref var request = ref batchRequests[index];

@@ -17,8 +17,9 @@ public struct SphereParticleSpawn
     public float VelocityX, VelocityY, VelocityZ;
     public float RollAxisX, RollAxisY, RollAxisZ, RollMultiplier;
     public float Radius, GrowthRate, PersistentDepth, SteamDepth, SteamEvaporationSeconds, TarShare, Buoyancy, Bounciness;
-    public float LifeLength;
+    public float LifeLength, SourceLossFadeOutSeconds;
     public byte ColorRed, ColorGreen, ColorBlue, ColorAlpha;
+    public byte HighlightRed, HighlightGreen, HighlightBlue, HighlightShare, ContentLayer;
     public int VertexFlags;
 }
 
@@ -26,7 +27,7 @@ public struct SphereParticleSpawn
 
 public struct SmokeParcelAppearance
 {
-    public float Temperature;
+    public float Amount, Temperature;
     public float Buoyancy, Volume, PersistentMatter, SteamMatter,
         SteamEvaporationSeconds, TarShare;
 }

@@ -310,7 +310,7 @@ public class SphereParticle : ParticleBase
         // With no collision, zeros are recorded.
         if (flags == 0)
         {
-            Following.RecordCollisionSquared(0d, 0d, hadIntendedMotion: false, dt);
+            Following.RecordCollisionSquared(0d, 0d, collided: false, dt);
             return;
         }
 

@@ -15,7 +15,7 @@ using Vintagestory.API.MathTools;
 namespace RealSmoke;
 
 /// <summary>
-/// Builds the mesh every sphere particle of one <see cref="SmokeColumnRenderer"/>
+/// Builds the mesh every sphere particle of one <see cref="SphereParticleSystem"/>
 /// is drawn from, and the per-instance buffers its particles are written into.
 /// </summary>
 /// <remarks>

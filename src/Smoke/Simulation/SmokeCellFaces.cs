@@ -11,6 +11,8 @@ namespace RealSmoke.Smoke.Simulation;
 public static class SmokeCellFaces
 {
     public const int FaceCount = 6;
+    // Face indices in BlockFacing.ALLFACES order: north, east, south, west, up, down.
+    public const int NegativeZ = 0, PositiveX = 1, PositiveZ = 2, NegativeX = 3, PositiveY = 4, NegativeY = 5;
     /// <summary>
     /// Six low bits, one per face: 0b111111, which is 63.
     /// </summary>

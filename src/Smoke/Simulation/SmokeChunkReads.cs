@@ -18,6 +18,15 @@ public sealed class SmokeChunkReads
     private readonly IBlockAccessor blockLookup;
     private readonly ChunkPreparation<IWorldChunk> preparation;
 
+    public SmokeChunkReads(IWorldAccessor world)
+    {
+        blockLookup = world.BlockAccessor;
+        // Chunk coordinates; the accessor answers null for an unloaded chunk.
+        preparation = new ChunkPreparation<IWorldChunk>(
+            (chunkX, chunkY, chunkZ) => world.BlockAccessor.GetChunk(chunkX, chunkY, chunkZ),
+            UnpackForReading);
+    }
+
     /// <summary>
     /// Clears the chunk memo, so the next read of each chunk prepares it afresh.
     /// </summary>

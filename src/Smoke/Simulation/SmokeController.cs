@@ -1,5 +1,4 @@
 using RealSmoke.Config;
-using RealSmoke.Content.Smoke;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 
@@ -156,6 +155,36 @@ public sealed class SmokeController : IDisposable
     public bool SmokeAmountExceeds(Vec3d center, float horizontalRange, float verticalRange, int limit)
     {
         return GetSmokeAmount(center, horizontalRange, verticalRange) > limit;
+    }
+
+    public int GetSmokeAmount<TRegion>(in TRegion region)
+        where TRegion : struct, ISmokeQueryRegion
+    {
+        return parcelAuthority.GetAmount(in region);
+    }
+
+    public bool SmokeAmountExceeds<TRegion>(in TRegion region, int limit)
+        where TRegion : struct, ISmokeQueryRegion
+    {
+        return GetSmokeAmount(in region) > limit;
+    }
+
+    public bool TryTransferIntoNearestParcel<TRegion>(
+        in TRegion region,
+        int offeredAmount,
+        float temperature,
+        SmokeContent content,
+        out int transferredAmount,
+        out int remainingAmount)
+        where TRegion : struct, ISmokeQueryRegion
+    {
+        return parcelAuthority.TryTransferIntoNearest(
+            in region,
+            offeredAmount,
+            temperature,
+            content,
+            out transferredAmount,
+            out remainingAmount);
     }
 
     public int DespawnAllSmoke()

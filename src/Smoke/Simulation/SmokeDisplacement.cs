@@ -624,7 +624,7 @@ public static class SmokeDisplacement
     {
         exitFace = -1;
         double leastMovement = double.MaxValue;
-        for (int face = 0; face < SmokeCellFaces.Faces; face++)
+        for (int face = 0; face < SmokeCellFaces.FaceCount; face++)
         {
             int axis = AxisOf(face);
             double exit = ExitCoordinate(containing, face) + FaceSign(face) * WallMargin;
@@ -664,7 +664,7 @@ public static class SmokeDisplacement
         bool preferFree = true;
         double nearestFace = double.MaxValue;
 
-        for (int face = 0; face < SmokeCellFaces.Faces; face++)
+        for (int face = 0; face < SmokeCellFaces.FaceCount; face++)
         {
             Vec3i offset = BlockFacing.ALLFACES[face].Normali;
             SmokeCell neighbor = fieldAt(cellX + offset.X, cellY + offset.Y, cellZ + offset.Z).Cell;

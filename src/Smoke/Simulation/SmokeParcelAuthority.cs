@@ -203,6 +203,44 @@ namespace RealSmoke.Smoke.Simulation
             return TryFindNearest(region, excluded, out nearest);
         }
 
+        public int GetAmount(Vec3d center, double horizontalRange, double verticalRange)
+        {
+            QueryRange(center, horizontalRange, verticalRange, queryResults);
+            var amount = 0;
+            for (var index = 0; index < queryResults.Count; index++)
+            {
+                // Each parcel's amount is truncated before it is added, so fractional parts are lost
+                // per parcel and never sum.
+                if (store.TryGetAmount(queryResults[index], out var parcelAmount)) amount += (int)parcelAmount;
+            }
+
+            return amount;
+        }
+
+        public bool TryTransferIntoNearest(
+            Vec3d center,
+            double horizontalRange,
+            double verticalRange,
+            int offeredAmount,
+            float temperature,
+            SmokeContent arrivingContent,
+            out int transferredAmount,
+            out int remainingAmount)
+        {
+            transferredAmount = 0;
+            remainingAmount = offeredAmount;
+            // When no parcel is found, the outputs keep nothing transferred and the whole offer
+            // remaining.
+            return TryFindNearest(center, horizontalRange, verticalRange, SmokeParcelHandle.Invalid, out var nearest) &&
+                   commands.TryTransferInto(
+                       nearest,
+                       offeredAmount,
+                       temperature,
+                       arrivingContent,
+                       out transferredAmount,
+                       out remainingAmount);
+        }
+
         /// <summary>Sums current finite amounts within a zero-allocation query region.</summary>
         public int GetAmount<TRegion>(in TRegion region)
             where TRegion : struct, ISmokeQueryRegion
@@ -288,8 +326,7 @@ namespace RealSmoke.Smoke.Simulation
             // The state is read, changed and written back, and a stale handle fails before
             // anything is recorded.
             if (!store.TryGet(parcel, out SmokeParcelState state)) return false;
-            state.Position = position;
-            state.Velocity = velocity;
+            state = state with { Position = position, Velocity = velocity };
             if (!store.TrySet(parcel, state)) return false;
             maintenancePending = true;
             // Recording the move makes every query scan this parcel at its live position until the

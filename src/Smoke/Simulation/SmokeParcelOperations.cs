@@ -314,7 +314,7 @@ public static class SmokeParcelOperations
         var transferredAmount = Math.Min(Math.Max(offeredAmount, 0), remainingCapacity);
         var mergedAmount = targetAmount + transferredAmount;
         var targetContent = new SmokeContent(target.CarbonContent, target.MoistureContent, target.UnburntContent);
-        var mergedContent = targetContent.Merge(arrivingContent, transferredAmount, mergedAmount);
+        var mergedContent = targetContent.Mix(arrivingContent, transferredAmount, mergedAmount);
         // Only the accepted part brings energy, at the arriving temperature; the target's existing
         // energy is kept unchanged even when its amount is truncated.
         var transferredEnergy = float.IsFinite(temperature) ? SmokeThermodynamics.Energy(temperature, transferredAmount) : 0f;

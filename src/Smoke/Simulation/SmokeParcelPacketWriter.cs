@@ -9,13 +9,13 @@ namespace RealSmoke.Smoke.Simulation
     // revision: it is keyed by the parcel handle's dense slot and survives
     // retraction, so a part that travels several times while a fast-moving
     // viewer crosses parcels is never re-encoded. Reuse is keyed by the
-    // handle's whole identity (slot, generation, sphere, fraction), which
+    // handle's whole identity (slot, generation) and its source, which
     // invalidates exactly when Bake or a re-seed changed the record's bytes.
     public sealed class SmokeParcelPacketWriter
     {
         /// <summary>
         /// Counts only the packed record bytes; the header and field prefix are extra. With the
-        /// default and a record length of 64 bytes, a part holds 512 records.
+        /// default and a record length of 40 bytes, a part holds 819 records.
         /// </summary>
         public const int DefaultPartRecordByteBudget = 32 * 1024;
 
@@ -62,7 +62,7 @@ namespace RealSmoke.Smoke.Simulation
         // configuration where the budget is smaller than one record. The owner
         // divides its interest by this to get parcel parts, so a record's
         // encoding and its packing agree on one byte budget by construction.
-        public int RecordsPerPart => Math.Max(1, partRecordByteBudget / SmokeParcelRecordCodec.RecordByteLength);
+        public int RecordsPerPart => Math.Max(1, partRecordByteBudget / SmokeParcelRecordCodec.RecordLength);
 
         // Encode a revision as its constant-size parts, replacing the
         // caller's packet list. Each part carries the same revision,
@@ -138,7 +138,7 @@ namespace RealSmoke.Smoke.Simulation
             int slot = (int)parcel.SlotId;
             EnsureSlotCapacity(slot);
 
-            int offset = slot * SmokeParcelRecordCodec.RecordByteLength;
+            int offset = slot * SmokeParcelRecordCodec.RecordLength;
             // Both the handle and the source must match. A same-slot handle with a new generation
             // or fraction, or a changed source, falls through and overwrites the bytes in place.
             if (isSlotEncoded[slot]
@@ -149,7 +149,7 @@ namespace RealSmoke.Smoke.Simulation
             }
 
             SmokeParcelRecordCodec.Write(
-                encodedRecords.AsSpan(offset, SmokeParcelRecordCodec.RecordByteLength),
+                encodedRecords.AsSpan(offset, SmokeParcelRecordCodec.RecordLength),
                 parcel,
                 source);
 
@@ -173,7 +173,7 @@ namespace RealSmoke.Smoke.Simulation
             Array.Resize(ref isSlotEncoded, newCapacity);
             Array.Resize(ref encodedParcels, newCapacity);
             Array.Resize(ref encodedSources, newCapacity);
-            Array.Resize(ref encodedRecords, newCapacity * SmokeParcelRecordCodec.RecordByteLength);
+            Array.Resize(ref encodedRecords, newCapacity * SmokeParcelRecordCodec.RecordLength);
         }
 
         // Writes the four header tags, then one contiguous packed-records
@@ -187,7 +187,7 @@ namespace RealSmoke.Smoke.Simulation
                 + VarintLength(revision)
                 + VarintLength((uint)partIndex)
                 + VarintLength((uint)partCount);
-            int recordsByteCount = partRecordCount * SmokeParcelRecordCodec.RecordByteLength;
+            int recordsByteCount = partRecordCount * SmokeParcelRecordCodec.RecordLength;
             // An empty part omits field 8 entirely rather than writing a zero-length field. The
             // prefix is one tag byte plus the length varint.
             int recordFieldPrefixLength = recordsByteCount == 0 ? 0 : 1 + VarintLength((uint)recordsByteCount);
@@ -208,8 +208,8 @@ namespace RealSmoke.Smoke.Simulation
             {
                 Buffer.BlockCopy(
                     store, revisionRecordOffsets[index],
-                    packet, cursor, SmokeParcelRecordCodec.RecordByteLength);
-                cursor += SmokeParcelRecordCodec.RecordByteLength;
+                    packet, cursor, SmokeParcelRecordCodec.RecordLength);
+                cursor += SmokeParcelRecordCodec.RecordLength;
             }
 
             return packet;

@@ -1,0 +1,50 @@
+// Stand-in for the game's API (Vintage Story is not available here): random and evolving particle values.
+namespace Vintagestory.API.MathTools;
+
+/// <summary>A random float: avg plus a uniform offset in [-var, var].</summary>
+public class NatFloat
+{
+    public float avg;
+    public float var;
+
+    public NatFloat(float averagevalue, float variance)
+    {
+        avg = averagevalue;
+        var = variance;
+    }
+
+    public static NatFloat createUniform(float averagevalue, float variance) => new(averagevalue, variance);
+
+    public float nextFloat() => nextFloat(1f, Random.Shared);
+
+    public float nextFloat(float multiplier, Random rand) => (avg + var * (2f * (float)rand.NextDouble() - 1f)) * multiplier;
+}
+
+public enum EnumTransformFunction
+{
+    IDENTICAL,
+    LINEAR,
+    QUADRATIC
+}
+
+/// <summary>A value that changes from its first value as the sequence (usually seconds alive) grows.</summary>
+public class EvolvingNatFloat
+{
+    public EnumTransformFunction transform;
+    public float factor;
+
+    public EvolvingNatFloat(EnumTransformFunction transform, float factor)
+    {
+        this.transform = transform;
+        this.factor = factor;
+    }
+
+    public static EvolvingNatFloat create(EnumTransformFunction transform, float factor) => new(transform, factor);
+
+    public float nextFloat(float firstvalue, float sequence) => transform switch
+    {
+        EnumTransformFunction.LINEAR => firstvalue + factor * sequence,
+        EnumTransformFunction.QUADRATIC => firstvalue + factor * sequence * sequence,
+        _ => firstvalue
+    };
+}

@@ -1,0 +1,59 @@
+// Stand-in for the game's API (Vintage Story is not available here): item stacks, slots and inventories.
+namespace Vintagestory.API.Common;
+
+public class ItemStack
+{
+    public CollectibleObject Collectible;
+    public int StackSize;
+
+    public ItemStack(CollectibleObject collectible, int stackSize = 1)
+    {
+        Collectible = collectible;
+        StackSize = stackSize;
+    }
+}
+
+public class ItemSlot
+{
+    public ItemStack? Itemstack;
+    public bool Empty => Itemstack == null;
+}
+
+/// <summary>A slot for a skill, not an item.</summary>
+public class ItemSlotSkill : ItemSlot { }
+
+public interface IInventory
+{
+    string ClassName { get; }
+    int Count { get; }
+    ItemSlot this[int slotId] { get; }
+}
+
+public class InventoryGeneric : IInventory
+{
+    readonly ItemSlot[] slots;
+
+    public InventoryGeneric(int quantitySlots, string className)
+    {
+        slots = new ItemSlot[quantitySlots];
+        for (int i = 0; i < quantitySlots; i++) slots[i] = new ItemSlot();
+        ClassName = className;
+    }
+
+    public string ClassName { get; }
+    public int Count => slots.Length;
+    public ItemSlot this[int slotId] => slots[slotId];
+}
+
+public interface IPlayerInventoryManager
+{
+    /// <summary>The player's inventory of the class (e.g. GlobalConstants.characterInvClassName), null when it has none.</summary>
+    IInventory? GetOwnInventory(string className);
+}
+
+public class PlayerInventoryManager : IPlayerInventoryManager
+{
+    public readonly Dictionary<string, IInventory> Inventories = new();
+
+    public IInventory? GetOwnInventory(string className) => Inventories.GetValueOrDefault(className);
+}
