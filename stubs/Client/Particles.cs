@@ -17,6 +17,8 @@ public abstract class ParticleBase
     public int lightrgbs;
     public byte ColorRed, ColorGreen, ColorBlue, ColorAlpha;
     public int VertexFlags;
+    /// <summary>Share of its speed a particle keeps, reversed, on a blocked axis.</summary>
+    public float Bounciness;
     /// <summary>Last step's displacement and how far the frame is into the next step, for drawing.</summary>
     public float prevPosDeltaX, prevPosDeltaY, prevPosDeltaZ;
     public float prevPosAdvance;
@@ -29,15 +31,15 @@ public abstract class ParticleBase
     public abstract void UpdateBuffers(MeshData buffer, Vec3d cameraPos, ref int posPosition, ref int rgbaPosition, ref int flagPosition);
 
     /// <summary>Moves by Velocity × dt, stopped by the blocks' particle collision boxes; a blocked
-    /// axis loses its velocity. <paramref name="height"/> is the particle's size.</summary>
+    /// axis keeps Bounciness of its velocity, reversed. <paramref name="height"/> is the particle's size.</summary>
     protected void updatePositionWithCollision(float dt, ICoreClientAPI api, ParticlePhysics physicsSim, float height)
     {
         motion.Set(Velocity.X * dt, Velocity.Y * dt, Velocity.Z * dt);
         flags = physicsSim.UpdateMotion(Position, motion, height);
         Position.Set(Position.X + motion.X, Position.Y + motion.Y, Position.Z + motion.Z);
-        if ((flags & 1) != 0) Velocity.X = 0;
-        if ((flags & 2) != 0) Velocity.Y = 0;
-        if ((flags & 4) != 0) Velocity.Z = 0;
+        if ((flags & 1) != 0) Velocity.X *= -Bounciness;
+        if ((flags & 2) != 0) Velocity.Y *= -Bounciness;
+        if ((flags & 4) != 0) Velocity.Z *= -Bounciness;
     }
 }
 

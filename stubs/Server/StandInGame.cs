@@ -25,6 +25,8 @@ public class StandInGame : IDisposable
     public readonly StandInClientApi Client;
     /// <summary>Lines the client showed in chat.</summary>
     public readonly List<string> ChatLines = new();
+    /// <summary>Entity types by code (StandInAssets.AddTo fills it).</summary>
+    public readonly Dictionary<AssetLocation, EntityProperties> EntityTypes = new();
     /// <summary>The privileges the player's commands run with.</summary>
     public string[] Privileges = { Privilege.controlserver, Privilege.chat };
     public int ServerTickMilliseconds = 20, ClientFrameMilliseconds = 16;
@@ -44,6 +46,41 @@ public class StandInGame : IDisposable
         (Seed, MapSizeX, MapSizeY, MapSizeZ) = (seed, mapSizeX, mapSizeY, mapSizeZ);
         Server = new StandInServerApi(this);
         Client = new StandInClientApi(this);
+    }
+
+    /// <summary>
+    /// A game on a mod's build output (its assembly with assets/ beside it): the game content and the
+    /// mod's assets with its patches (StandInAssets), the mod started, then the world's block fills,
+    /// the player joined with the held item, and the saved entities loaded. World:
+    /// { "blocks": [ { "code", "from": [x,y,z], "to": [x,y,z] } ], "entities": [ { "code", "pos": [x,y,z] } ],
+    /// "player": { "pos": [x,y,z], "held": code } }; without "player" nobody joins.
+    /// </summary>
+    public static StandInGame FromWorld(JObject world, string dataPath, Assembly modAssembly)
+    {
+        var game = new StandInGame(dataPath);
+        new StandInAssets(Path.Combine(Path.GetDirectoryName(modAssembly.Location)!, "assets")).AddTo(game);
+        game.Start(modAssembly);
+        foreach (var fill in world["blocks"] ?? new JArray())
+        {
+            int[] from = fill["from"]!.ToObject<int[]>()!, to = (fill["to"] ?? fill["from"])!.ToObject<int[]>()!;
+            for (int x = from[0]; x <= to[0]; x++)
+                for (int y = from[1]; y <= to[1]; y++)
+                    for (int z = from[2]; z <= to[2]; z++) game.SetBlock((string)fill["code"]!, new BlockPos(x, y, z));
+        }
+        if (world["player"] is { } player)
+        {
+            game.Join(game.EntityTypes[new AssetLocation("game:player")], Position(player["pos"]!));
+            game.Hold((string?)player["held"]);
+        }
+        foreach (var entity in world["entities"] ?? new JArray())
+            game.SpawnEntity(game.EntityTypes[new AssetLocation((string)entity["code"]!)], Position(entity["pos"]!), loaded: true);
+        return game;
+    }
+
+    static Vec3d Position(JToken xyz)
+    {
+        var p = xyz.ToObject<double[]>()!;
+        return new Vec3d(p[0], p[1], p[2]);
     }
 
     /// <summary>A block type (see StandInWorld.LoadBlockType); add types before Start.</summary>
@@ -125,6 +162,24 @@ public class StandInGame : IDisposable
         var block = Server.World.GetBlock(new AssetLocation(code)) ?? throw new ArgumentException($"No block type {code}.", nameof(code));
         Server.World.SetBlock(block.BlockId, pos);
         Client.World.SetBlock(block.BlockId, pos);
+    }
+
+    /// <summary>Puts a stack of the item or block with the code in the player's right hand on both sides; null empties it.</summary>
+    public void Hold(string? code)
+    {
+        foreach (var (world, player) in new[] { (Server.World, ServerPlayer!), (Client.World, ClientPlayer!) })
+        {
+            var collectible = code == null ? null : (CollectibleObject?)world.GetItem(new AssetLocation(code)) ?? world.GetBlock(new AssetLocation(code))
+                ?? throw new ArgumentException($"No item or block {code}.", nameof(code));
+            player.Entity.RightHandItemSlot.Itemstack = collectible == null ? null : new ItemStack(collectible);
+        }
+    }
+
+    /// <summary>Moves the player's entity on both sides.</summary>
+    public void Teleport(Vec3d pos)
+    {
+        ServerPlayer!.Entity.Pos.SetPos(pos.X, pos.Y, pos.Z);
+        ClientPlayer!.Entity.Pos.SetPos(pos.X, pos.Y, pos.Z);
     }
 
     /// <summary>
