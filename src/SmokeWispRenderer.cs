@@ -137,6 +137,7 @@ public sealed class SmokeWispRenderer : IRenderer
         capi.Render.GlPopMatrix();
         // Restores depth writes turned off above so later stages are unaffected.
         capi.Render.GLDepthMask(true);
+        capi.Render.GlEnableCullFace();
     }
 
     public void Dispose()
