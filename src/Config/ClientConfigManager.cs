@@ -17,16 +17,7 @@ public static class ClientConfigManager
     /// <summary>False when the file was missing or unreadable and the defaults are used.</summary>
     public static bool TryToLoadClientConfig(ICoreClientAPI api)
     {
-        RealSmokeClientConfig? config = null;
-        try
-        {
-            config = api.LoadModConfig<RealSmokeClientConfig>(FileName);
-            if (config == null) api.Logger.Warning("[RealSmoke] No {0}; writing the defaults", FileName);
-        }
-        catch (Exception e)
-        {
-            api.Logger.Warning("[RealSmoke] Could not read {0}, using the defaults: {1}", FileName, e.Message);
-        }
+        RealSmokeClientConfig? config = ConfigManager.Load<RealSmokeClientConfig>(api, FileName);
         RealSmokeClientConfig.Instance = config ?? new RealSmokeClientConfig();
         Store(api);
         return config != null;
@@ -34,16 +25,9 @@ public static class ClientConfigManager
 
     public static void PollClientConfig(ICoreClientAPI api)
     {
-        var stamp = ConfigManager.FileStamp(api, FileName);
-        if (stamp == fileStamp) return;
-        fileStamp = stamp;
-        try
+        if (ConfigManager.Reload<RealSmokeClientConfig>(api, FileName, ref fileStamp) is { } config)
         {
-            if (api.LoadModConfig<RealSmokeClientConfig>(FileName) is { } config) RealSmokeClientConfig.Instance = config;
-        }
-        catch (Exception e)
-        {
-            api.Logger.Warning("[RealSmoke] Could not read the edited {0}, keeping the current values: {1}", FileName, e.Message);
+            RealSmokeClientConfig.Instance = config;
         }
     }
 

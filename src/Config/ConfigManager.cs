@@ -23,17 +23,7 @@ public static class ConfigManager
         // Both sides call this, and in single player they share the statics.
         if (loaded) return;
         loaded = true;
-        RealSmokeConfig? config = null;
-        try
-        {
-            config = api.LoadModConfig<RealSmokeConfig>(FileName);
-            if (config == null) api.Logger.Warning("[RealSmoke] No {0}; writing the defaults", FileName);
-        }
-        catch (Exception e)
-        {
-            api.Logger.Warning("[RealSmoke] Could not read {0}, using the defaults: {1}", FileName, e.Message);
-        }
-        RealSmokeConfig.Instance = config ?? new RealSmokeConfig();
+        RealSmokeConfig.Instance = Load<RealSmokeConfig>(api, FileName) ?? new RealSmokeConfig();
         api.StoreModConfig(RealSmokeConfig.Instance, FileName);
         fileStamp = FileStamp(api, FileName);
     }
@@ -42,18 +32,7 @@ public static class ConfigManager
 
     public static void PollModConfig(ICoreServerAPI api)
     {
-        var stamp = FileStamp(api, FileName);
-        if (stamp == fileStamp) return;
-        // Remembered even when the read fails, so a broken file warns once, not every second.
-        fileStamp = stamp;
-        try
-        {
-            if (api.LoadModConfig<RealSmokeConfig>(FileName) is { } config) RealSmokeConfig.Instance = config;
-        }
-        catch (Exception e)
-        {
-            api.Logger.Warning("[RealSmoke] Could not read the edited {0}, keeping the current values: {1}", FileName, e.Message);
-        }
+        if (Reload<RealSmokeConfig>(api, FileName, ref fileStamp) is { } config) RealSmokeConfig.Instance = config;
     }
 
     /// <summary>True, once, after Enabled has changed from the value last published.</summary>
@@ -70,6 +49,43 @@ public static class ConfigManager
         loaded = false;
         publishedEnabled = false;
         fileStamp = default;
+    }
+
+    /// <summary>The file's values, or null, with a warning, when it is missing or unreadable.</summary>
+    internal static T? Load<T>(ICoreAPI api, string fileName) where T : class
+    {
+        try
+        {
+            T? config = api.LoadModConfig<T>(fileName);
+            if (config == null) api.Logger.Warning("[RealSmoke] No {0}; writing the defaults", fileName);
+            return config;
+        }
+        catch (Exception e)
+        {
+            api.Logger.Warning("[RealSmoke] Could not read {0}, using the defaults: {1}", fileName, e.Message);
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// The file's values when it changed on disk since <paramref name="stamp"/>, else null. The new
+    /// stamp is remembered even when the read fails, so a broken file warns once, not every second.
+    /// </summary>
+    internal static T? Reload<T>(ICoreAPI api, string fileName, ref (DateTime WriteTime, long Length) stamp)
+        where T : class
+    {
+        var current = FileStamp(api, fileName);
+        if (current == stamp) return null;
+        stamp = current;
+        try
+        {
+            return api.LoadModConfig<T>(fileName);
+        }
+        catch (Exception e)
+        {
+            api.Logger.Warning("[RealSmoke] Could not read the edited {0}, keeping the current values: {1}", fileName, e.Message);
+            return null;
+        }
     }
 
     /// <summary>Last write time and length of a ModConfig file; default when it does not exist.</summary>
