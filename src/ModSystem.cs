@@ -76,7 +76,7 @@ public class ModSystem : Vintagestory.API.Common.ModSystem
         if (!Harmony.HasAnyPatches(HarmonyId))
         {
             harmony = new Harmony(HarmonyId);
-            harmony.PatchAll();
+            harmony.PatchAll(typeof(ModSystem).Assembly);
         }
     }
 
