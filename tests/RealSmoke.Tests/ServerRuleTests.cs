@@ -84,7 +84,8 @@ public class ServerRuleTests
     public void PumpMovesNothingWhenItsOutputIsClosedOrItIsNotWorking()
     {
         using var game = Jobs.StartWith("""
-            { "blocks": [ { "code": "realsmoke:chimney", "from": [4,2,4] }, { "code": "game:stone", "from": [4,3,4] }, { "code": "rstest:idlechimney", "from": [10,2,10] } ] }
+            { "blocks": [ { "code": "game:stone", "from": [3,0,3], "to": [11,1,11] }, { "code": "game:air", "from": [4,1,4] }, { "code": "game:air", "from": [10,1,10] },
+              { "code": "realsmoke:chimney", "from": [4,2,4] }, { "code": "game:stone", "from": [4,3,4] }, { "code": "rstest:idlechimney", "from": [10,2,10] } ] }
             """, """
             [ { "code": "rstest:idlechimney", "entityClass": "Generic", "entityBehaviors": [ { "name": "BlockEntityBehaviorRealGasPump", "properties": { "isWorking": "false" } } ] } ]
             """);
