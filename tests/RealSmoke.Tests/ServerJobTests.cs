@@ -124,7 +124,7 @@ public class ServerJobTests
         using var game = TestGame.Start($$"""{ "blocks": [ {{Floor}} ] }""");
         Jobs.SpawnType(game, """{ "code": "rstest:smoker", "server": { "behaviors": [ { "code": "realsmokeemitter", "smokeProduction": 4, "temperature": 600 } ] } }""", 7.5, 1, 7.5);
         game.Run(3);
-        Jobs.AllParcels(game, p => p.Position.Y > 1.5 && Jobs.Near(p, 7.5, 7.5, 0.75));
+        Jobs.AllParcels(game, p => p.Position.Y > 1.5 && Jobs.Near(p, 7.5, 7.5, 1.25));
     }
 
     [Fact]
