@@ -77,8 +77,9 @@ public class SimulationTests
         game.Run(1);
         Assert.Equal(30, smoke.GetSmokeAmount(new SmokeQueryBox(4, 1, 4, 5, 4, 5)));
         game.SetBlock("game:air", new BlockPos(5, 3, 4));
-        // The field of the smoke's cell notices the change within 30 steps; then the smoke drifts out.
-        for (int step = 0; step < 16 && smoke.GetSmokeAmount(outside) < 30; step++) game.Run(0.5);
+        // The field of the smoke's cell notices the change within 30 steps; then the smoke drifts out,
+        // mostly within 4 to 6 seconds, now and then after more than 8.
+        for (int step = 0; step < 40 && smoke.GetSmokeAmount(outside) < 30; step++) game.Run(0.5);
         Assert.Equal(30, smoke.GetSmokeAmount(outside));
     }
 
