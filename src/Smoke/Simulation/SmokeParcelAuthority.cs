@@ -205,16 +205,8 @@ namespace RealSmoke.Smoke.Simulation
 
         public int GetAmount(Vec3d center, double horizontalRange, double verticalRange)
         {
-            QueryRange(center, horizontalRange, verticalRange, queryResults);
-            var amount = 0;
-            for (var index = 0; index < queryResults.Count; index++)
-            {
-                // Each parcel's amount is truncated before it is added, so fractional parts are lost
-                // per parcel and never sum.
-                if (store.TryGetAmount(queryResults[index], out var parcelAmount)) amount += (int)parcelAmount;
-            }
-
-            return amount;
+            // Builds a cylinder region and reuses the generic sum.
+            return GetAmount(new SmokeQueryCylinder(center, horizontalRange, verticalRange));
         }
 
         public bool TryTransferIntoNearest(
@@ -227,18 +219,14 @@ namespace RealSmoke.Smoke.Simulation
             out int transferredAmount,
             out int remainingAmount)
         {
-            transferredAmount = 0;
-            remainingAmount = offeredAmount;
-            // When no parcel is found, the outputs keep nothing transferred and the whole offer
-            // remaining.
-            return TryFindNearest(center, horizontalRange, verticalRange, SmokeParcelHandle.Invalid, out var nearest) &&
-                   commands.TryTransferInto(
-                       nearest,
-                       offeredAmount,
-                       temperature,
-                       arrivingContent,
-                       out transferredAmount,
-                       out remainingAmount);
+            // Builds a cylinder region and reuses the generic transfer.
+            return TryTransferIntoNearest(
+                new SmokeQueryCylinder(center, horizontalRange, verticalRange),
+                offeredAmount,
+                temperature,
+                arrivingContent,
+                out transferredAmount,
+                out remainingAmount);
         }
 
         /// <summary>Sums current finite amounts within a zero-allocation query region.</summary>
