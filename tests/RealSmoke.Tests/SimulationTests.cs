@@ -28,13 +28,6 @@ public class SimulationTests
         return parcel;
     }
 
-    static List<SmokeParcelState> Parcels(SmokeController smoke)
-    {
-        var states = new List<SmokeParcelState>();
-        smoke.CopyParcelsInRange(new Vec3d(16, 64, 16), 64, 64, new List<SmokeParcelHandle>(), states);
-        return states;
-    }
-
     [Fact]
     public void SmokeInTheOpenRisesAndThinsOut()
     {
@@ -42,7 +35,7 @@ public class SimulationTests
         var smoke = game.Smoke();
         Emit(smoke, 8.5, 1.5, 8.5, 32);
         game.Run(3);
-        var parcels = Parcels(smoke);
+        var parcels = Jobs.Parcels(game);
         Assert.NotEmpty(parcels);
         Assert.All(parcels, p => Assert.True(p.Position.Y > 3 && p.IsOutside, $"{p.Position} outside {p.IsOutside}"));
         int left = smoke.GetSmokeAmount(new SmokeQueryCylinder(new Vec3d(8.5, 1, 8.5), 8, 16));
@@ -62,7 +55,7 @@ public class SimulationTests
         Assert.Equal(72, smoke.GetSmokeAmount(room));
         Assert.False(smoke.SmokeAmountExceeds(room, 72));
         Assert.True(smoke.ParcelCount < 3, $"{smoke.ParcelCount} parcels");
-        Assert.All(Parcels(smoke), p => Assert.InRange(p.Position.Y, 3.5, 4));
+        Assert.All(Jobs.Parcels(game), p => Assert.InRange(p.Position.Y, 3.5, 4));
     }
 
     [Fact]
