@@ -1,10 +1,11 @@
 #version 330 core
 // A wisp: the ribbon bent and swayed along its height. Locations follow the mesh's parts in upload
-// order: the ribbon has positions only, then the three per-instance float attributes.
+// order: the ribbon has positions, then UVs (unused), then the three per-instance float attributes.
 layout(location = 0) in vec3 vertexPositionIn;   // x: edge, -1 or 1; y: along the wisp, 0 base to 1 tip
-layout(location = 1) in vec3 offsetIn;           // wisp base - eye
-layout(location = 2) in vec4 shapeIn;            // height, width, seed, strength
-layout(location = 3) in vec4 lightIn;            // light channels, 0..1
+layout(location = 1) in vec2 uvIn;               // the ribbon's UVs, unused
+layout(location = 2) in vec3 offsetIn;           // wisp base - eye
+layout(location = 3) in vec4 shapeIn;            // height, width, seed, strength
+layout(location = 4) in vec4 lightIn;            // light channels, 0..1
 
 uniform mat4 projectionMatrix;
 uniform mat4 modelViewMatrix;
