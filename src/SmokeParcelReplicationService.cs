@@ -130,7 +130,7 @@ public sealed class SmokeParcelReplicationService {
 				: int.MaxValue);
 		}
 		int byteBudget = SmokeParcelBandwidthBudget.RecordsPerInterval(
-			RealSmokeConfig.Instance.MaxBandwidthMegabitsPerSecond, IntervalSeconds, SmokeParcelRecordCodec.RecordLength);
+			RealSmokeConfig.Instance.MaxBandwidthMegabitsPerSecond, IntervalSeconds, 40);
 		// One cap for the whole interval, applied to every player prepared in it.
 		return SmokeParcelBandwidthBudget.FairShareCap(interestCounts, byteBudget);
 	}

@@ -71,7 +71,6 @@ public sealed class SphereParticleSystem : Vintagestory.API.Common.ModSystem, IR
     public float RenderRange => RealSmokeConfig.Instance.MaxSmokeDistanceToPlayer;
 
     double IRenderer.RenderOrder => 1;
-    int IRenderer.RenderRange => 0;
 
     public override bool ShouldLoad(EnumAppSide forSide) => forSide == EnumAppSide.Client;
 
@@ -126,8 +125,7 @@ public sealed class SphereParticleSystem : Vintagestory.API.Common.ModSystem, IR
     /// The spawn sites around a parcel, measured against the particle collision boxes of every
     /// block a site's room can reach. The instance is reused by the next call.
     /// </summary>
-    public SphereSpawnSites MeasureSpawnSites(Vec3d parcel, float largestRadius,
-        double siteSpacing = SphereSpawnSites.MinimumSiteSpacing)
+    public SphereSpawnSites MeasureSpawnSites(Vec3d parcel, float largestRadius, double siteSpacing)
     {
         spawnSites.Begin(parcel, largestRadius, siteSpacing);
         double reach = spawnSites.Reach;

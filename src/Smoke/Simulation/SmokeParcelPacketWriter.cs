@@ -9,13 +9,13 @@ namespace RealSmoke.Smoke.Simulation
     // revision: it is keyed by the parcel handle's dense slot and survives
     // retraction, so a part that travels several times while a fast-moving
     // viewer crosses parcels is never re-encoded. Reuse is keyed by the
-    // handle's whole identity (slot, generation) and its source, which
+    // handle's whole identity (slot, generation, sphere, fraction), which
     // invalidates exactly when Bake or a re-seed changed the record's bytes.
     public sealed class SmokeParcelPacketWriter
     {
         /// <summary>
         /// Counts only the packed record bytes; the header and field prefix are extra. With the
-        /// default and a record length of 40 bytes, a part holds 819 records.
+        /// default and a record length of 64 bytes, a part holds 512 records.
         /// </summary>
         public const int DefaultPartRecordByteBudget = 32 * 1024;
 
