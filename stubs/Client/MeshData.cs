@@ -80,12 +80,10 @@ public class MeshRef : IDisposable
 {
     public MeshData Data { get; }
     public MeshData? LastUpdate { get; internal set; }
-    public int Updates { get; internal set; }
-    public bool Disposed { get; private set; }
 
     public MeshRef(MeshData data) => Data = data;
 
-    public void Dispose() => Disposed = true;
+    public void Dispose() { }
 }
 
 public static class QuadMeshUtil

@@ -127,19 +127,13 @@ public sealed class ParticleRecorder : IAsyncParticleManager
     readonly object gate = new();
     readonly Dictionary<string, int> bySource = new();
 
-    public int Total { get; private set; }
-
     public int Spawn(IParticlePropertiesProvider particleProperties) => Record(particleProperties);
 
     public int Record(IParticlePropertiesProvider properties, string? source = null)
     {
         int count = Math.Max(0, (int)Math.Round(properties.Quantity));
         source ??= properties.GetType().Name;
-        lock (gate)
-        {
-            Total += count;
-            bySource[source] = bySource.GetValueOrDefault(source) + count;
-        }
+        lock (gate) bySource[source] = bySource.GetValueOrDefault(source) + count;
         return count;
     }
 
@@ -155,10 +149,6 @@ public sealed class ParticleRecorder : IAsyncParticleManager
 
     public void Clear()
     {
-        lock (gate)
-        {
-            Total = 0;
-            bySource.Clear();
-        }
+        lock (gate) bySource.Clear();
     }
 }

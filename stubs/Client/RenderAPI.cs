@@ -1,4 +1,4 @@
-// Stand-in for the game's client render API (Vintage Story is not available here): records meshes, draws, lines and GL state.
+// Stand-in for the game's client render API (Vintage Story is not available here): records draws, lines and GL state.
 using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Client;
@@ -12,7 +12,6 @@ public enum EnumBlendMode { Standard }
 public interface IRenderer : IDisposable
 {
     double RenderOrder { get; }
-    int RenderRange { get; }
     void OnRenderFrame(float deltaTime, EnumRenderStage stage);
 }
 
@@ -73,23 +72,17 @@ public class RenderAPI : IRenderAPI
 
     public MeshRef UploadMesh(MeshData data)
     {
-        var meshRef = new MeshRef(data);
-        Rec.Meshes.Add(meshRef);
-        return meshRef;
+        return new MeshRef(data);
     }
 
-    public void UpdateMesh(MeshRef meshRef, MeshData updatedata)
-    {
-        meshRef.LastUpdate = updatedata;
-        meshRef.Updates++;
-    }
+    public void UpdateMesh(MeshRef meshRef, MeshData updatedata) => meshRef.LastUpdate = updatedata;
 
     public void RenderMesh(MeshRef meshRef) => Rec.RecordDraw(meshRef, 1);
 
     public void RenderMeshInstanced(MeshRef meshRef, int quantity = 1) => Rec.RecordDraw(meshRef, quantity);
 
     public void RenderLine(BlockPos origin, float posX1, float posY1, float posZ1, float posX2, float posY2, float posZ2, int color) =>
-        Rec.Lines.Add(new RecordedLine(origin.Copy(), posX1, posY1, posZ1, posX2, posY2, posZ2, color));
+        Rec.Lines.Add(new RecordedLine(origin.Copy(), posX1, posY1, posZ1, posX2, posY2, posZ2));
 
     public void GlPushMatrix() => modelviewStack.Push((double[])modelview.Clone());
     public void GlLoadMatrix(double[] matrix) => modelview = (double[])matrix.Clone();
@@ -100,11 +93,7 @@ public class RenderAPI : IRenderAPI
     public void GlEnableCullFace() => Rec.CullFace = true;
     public void GlDisableCullFace() => Rec.CullFace = false;
 
-    public void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard)
-    {
-        Rec.Blend = blend;
-        Rec.BlendMode = blendMode;
-    }
+    public void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard) => Rec.Blend = blend;
 
     static double[] Identity() => new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
 

@@ -8,9 +8,9 @@ namespace Vintagestory.API.Client;
 public readonly record struct RecordedDraw(string Program, MeshRef Mesh, int Instances,
     bool DepthTest, bool DepthMask, bool CullFace, bool Blend);
 
-/// <summary>One RenderLine call: block origin, both ends relative to it, colour.</summary>
+/// <summary>One RenderLine call: block origin, both ends relative to it.</summary>
 public readonly record struct RecordedLine(BlockPos Origin, float X1, float Y1, float Z1,
-    float X2, float Y2, float Z2, int Color);
+    float X2, float Y2, float Z2);
 
 /// <summary>
 /// Records what the render API, the shader API and GL are asked to do; no pixels are made.
@@ -24,24 +24,17 @@ public sealed class RenderRecorder
 
     public static RenderRecorder Reset() => Current = new();
 
-    public int Frame { get; private set; }
     public List<RecordedDraw> Draws { get; } = new();
     public List<RecordedLine> Lines { get; } = new();
-    /// <summary>Every mesh uploaded (disposed ones stay, with Disposed set).</summary>
-    public List<MeshRef> Meshes { get; } = new();
     /// <summary>Compiled programs by program id.</summary>
     public Dictionary<int, ShaderProgram> Programs { get; } = new();
     public ShaderProgram? ProgramInUse { get; internal set; }
 
     public bool DepthTest = true, DepthMask = true, CullFace = true, Blend;
-    public EnumBlendMode BlendMode = EnumBlendMode.Standard;
 
-    /// <summary>Live texture names, and texture names bound per unit and target.</summary>
-    public HashSet<int> Textures { get; } = new();
+    /// <summary>Texture names bound per unit and target.</summary>
     public Dictionary<(int Unit, TextureTarget Target), int> BoundTextures { get; } = new();
     public Dictionary<int, int> BoundSamplers { get; } = new();
-    /// <summary>Sizes of the images uploaded, by texture name.</summary>
-    public Dictionary<int, (int Width, int Height, int Depth)> TextureImages { get; } = new();
     public int ActiveUnit;
     public int UnpackAlignment = 4;
     public int TextureUnitCount = 16;
@@ -49,7 +42,6 @@ public sealed class RenderRecorder
 
     public void BeginFrame()
     {
-        Frame++;
         Draws.Clear();
         Lines.Clear();
     }

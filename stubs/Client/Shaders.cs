@@ -72,7 +72,6 @@ public class ShaderProgram : IShaderProgram
     public int ProgramId { get; private set; }
     public string PassName { get; internal set; } = "";
     public string AssetDomain { get; set; } = "game";
-    public bool Disposed { get; private set; }
     /// <summary>The active uniforms in declaration order (vertex file first).</summary>
     public List<ShaderUniform> ActiveUniforms { get; } = new();
     /// <summary>The last value set per uniform name (copies of arrays and vectors).</summary>
@@ -139,9 +138,5 @@ public class ShaderProgram : IShaderProgram
     public void UniformMatrix(string uniformName, float[] matrix) => UniformValues[uniformName] = (float[])matrix.Clone();
     public void Uniforms4(string uniformName, int count, float[] values) => UniformValues[uniformName] = values[..(count * 4)];
 
-    public void Dispose()
-    {
-        Disposed = true;
-        RenderRecorder.Current.Programs.Remove(ProgramId);
-    }
+    public void Dispose() => RenderRecorder.Current.Programs.Remove(ProgramId);
 }

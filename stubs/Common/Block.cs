@@ -43,8 +43,7 @@ public class Item : CollectibleObject
 
 public abstract class CollectibleBehavior
 {
-    public CollectibleObject collObj;
-    protected CollectibleBehavior(CollectibleObject collObj) { this.collObj = collObj; }
+    protected CollectibleBehavior(CollectibleObject collObj) { }
     public virtual void Initialize(JsonObject properties) { }
     public virtual void OnLoaded(ICoreAPI api) { }
 }
@@ -87,7 +86,6 @@ public class SmallBoolArray
     public SmallBoolArray(bool[] values) { this.values = values; }
     public bool this[int index] { get => values[index]; set => values[index] = value; }
     public bool All => Array.TrueForAll(values, v => v);
-    public bool Any => Array.Exists(values, v => v);
 }
 
 public class Block : CollectibleObject

@@ -36,12 +36,6 @@ public abstract class BlockEntity
         return id;
     }
 
-    /// <summary>On the server: ServerWorldMap.MarkBlockEntityDirty(Pos).</summary>
-    public virtual void MarkDirty(bool redrawOnClient = false)
-    {
-        (Api?.World as StandInWorld)?.WorldMap?.MarkBlockEntityDirty(Pos);
-    }
-
     public virtual void OnBlockRemoved()
     {
         foreach (var behavior in Behaviors) behavior.OnBlockRemoved();
@@ -64,7 +58,6 @@ public abstract class BlockEntity
 public abstract class BlockEntityBehavior
 {
     public BlockEntity Blockentity;
-    public ICoreAPI Api = null!;
     /// <summary>The properties the block type gives this behaviour.</summary>
     public JsonObject properties = null!;
 
@@ -75,7 +68,6 @@ public abstract class BlockEntityBehavior
 
     public virtual void Initialize(ICoreAPI api, JsonObject properties)
     {
-        Api = api;
         this.properties = properties;
     }
 

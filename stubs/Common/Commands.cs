@@ -40,7 +40,6 @@ namespace Vintagestory.API.Common
 
     public interface ICommandArgumentParser
     {
-        string ArgumentName { get; }
         /// <summary>Reads the token (null when none is left); the error text when it cannot.</summary>
         string TryParse(string token, out object value);
     }
@@ -67,7 +66,6 @@ namespace Vintagestory.API.Common
 
     public interface IChatCommand
     {
-        string Name { get; }
         IChatCommand WithDescription(string description);
         /// <summary>Subcommands inherit the privilege.</summary>
         IChatCommand RequiresPrivilege(string privilege);
@@ -86,7 +84,7 @@ namespace Vintagestory.API.Common
 
         public CommandArgumentParsers Parsers { get; } = new();
 
-        public IChatCommand Create(string commandName) => commands[commandName] = new Command(commandName, null);
+        public IChatCommand Create(string commandName) => commands[commandName] = new Command(null);
 
         public TextCommandResult Execute(string line, Caller caller)
         {
@@ -118,22 +116,21 @@ namespace Vintagestory.API.Common
 
         sealed class Command : IChatCommand
         {
-            public string Name { get; }
             public readonly Command Parent;
             public readonly Dictionary<string, Command> Subs = new(StringComparer.OrdinalIgnoreCase);
-            public string Description, Privilege;
+            public string Privilege;
             public bool PlayerOnly;
             public ICommandArgumentParser[] Args = Array.Empty<ICommandArgumentParser>();
             public OnCommandDelegate Handler;
 
-            public Command(string name, Command parent) { Name = name; Parent = parent; }
+            public Command(Command parent) { Parent = parent; }
 
-            public IChatCommand WithDescription(string description) { Description = description; return this; }
+            public IChatCommand WithDescription(string description) => this;
             public IChatCommand RequiresPrivilege(string privilege) { Privilege = privilege; return this; }
             public IChatCommand RequiresPlayer() { PlayerOnly = true; return this; }
             public IChatCommand WithArgs(params ICommandArgumentParser[] parsers) { Args = parsers; return this; }
             public IChatCommand HandleWith(OnCommandDelegate handler) { Handler = handler; return this; }
-            public IChatCommand BeginSubCommand(string name) => Subs[name] = new Command(name, this);
+            public IChatCommand BeginSubCommand(string name) => Subs[name] = new Command(this);
             public IChatCommand EndSubCommand() => Parent ?? throw new InvalidOperationException("EndSub without BeginSub.");
         }
     }

@@ -5,11 +5,11 @@ using Vintagestory.API.Server;
 
 namespace Vintagestory.API.Common;
 
-public enum EnumAppSide { Server = 1, Client = 2, Universal = 3 }
+public enum EnumAppSide { Server = 1, Client = 2 }
 
-public enum EnumLogType { Debug, Notification, Warning, Error }
+public enum EnumLogType { Warning, Error }
 
-public enum EnumHandling { PassThrough, Handled, PreventDefault, PreventSubsequent }
+public enum EnumHandling { PassThrough, Handled }
 
 /// <summary>What both sides offer a mod.</summary>
 public interface ICoreAPI
@@ -36,8 +36,6 @@ public interface ICoreAPI
 
 public interface ILogger
 {
-    void Debug(string format, params object[] args);
-    void Notification(string format, params object[] args);
     void Warning(string format, params object[] args);
     void Error(string format, params object[] args);
 }
@@ -59,8 +57,6 @@ public class StandInLogger : ILogger
         if (level >= PrintFrom) Output?.WriteLine($"[{prefix} {level}] {message}");
     }
 
-    public void Debug(string format, params object[] args) => Log(EnumLogType.Debug, format, args);
-    public void Notification(string format, params object[] args) => Log(EnumLogType.Notification, format, args);
     public void Warning(string format, params object[] args) => Log(EnumLogType.Warning, format, args);
     public void Error(string format, params object[] args) => Log(EnumLogType.Error, format, args);
 }
@@ -76,7 +72,6 @@ public interface IModLoader
 {
     /// <summary>The first loaded system that is a T (or exactly T without inheritance), else null.</summary>
     T GetModSystem<T>(bool withInheritance = true) where T : ModSystem;
-    IEnumerable<ModSystem> Systems { get; }
 }
 
 /// <summary>A mod's entry points; the loader creates one per side for every non-abstract subclass.</summary>
@@ -98,7 +93,6 @@ public interface INetworkAPI
 
 public interface INetworkChannel
 {
-    string ChannelName { get; }
     /// <summary>Message types must be registered in the same order on both sides.</summary>
     INetworkChannel RegisterMessageType<T>();
 }

@@ -8,10 +8,8 @@ public readonly struct TagSet
     readonly ulong bits;
     internal TagSet(ulong bits) { this.bits = bits; }
 
-    public bool IsEmpty => bits == 0;
     /// <summary>True when the sets share a tag.</summary>
     public bool Overlaps(TagSet other) => (bits & other.bits) != 0;
-    public bool ContainsAll(TagSet other) => (bits & other.bits) == other.bits;
 }
 
 public class CollectibleTagRegistry

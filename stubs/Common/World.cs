@@ -5,18 +5,16 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common;
 
-public enum EnumChunkDirtyReason { NewlyCreated, NewlyLoaded, MarkedDirty }
+public enum EnumChunkDirtyReason { MarkedDirty }
 
-public enum EnumRetentionType { Heat, Sound }
+public enum EnumRetentionType { Sound }
 
-public enum EnumGetClimateMode { WorldGenValues, NowValues }
+public enum EnumGetClimateMode { NowValues }
 
 /// <summary>Which block of a position's layers GetBlock(pos, layer) answers. The stand-in keeps one layer:
 /// Fluid answers the block only when it is a liquid.</summary>
 public static class BlockLayersAccess
 {
-    public const int Default = 0;
-    public const int Solid = 1;
     public const int Fluid = 2;
     public const int MostSolid = 4;
 }
@@ -28,18 +26,13 @@ public class ClimateCondition
 
 public interface IWorldAccessor
 {
-    EnumAppSide Side { get; }
-    ICoreAPI Api { get; }
     IBlockAccessor BlockAccessor { get; }
     Random Rand { get; }
-    long ElapsedMilliseconds { get; }
     /// <summary>Every block (air included) and item type.</summary>
     List<CollectibleObject> Collectibles { get; }
     IPlayer[] AllOnlinePlayers { get; }
     IPlayer PlayerByUid(string playerUid);
     bool IsFullyLoadedChunk(BlockPos pos);
-    Block GetBlock(AssetLocation code);
-    Item GetItem(AssetLocation code);
     void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null);
 }
 
@@ -59,8 +52,6 @@ public interface IBlockAccessor
     /// <summary>Block light r, g, b and sun light packed in the four bytes (low to high).</summary>
     int GetLightRGBsAsInt(int posX, int posY, int posZ);
     Vec4f GetLightRGBs(BlockPos pos);
-    /// <summary>Replaces the block: its old block entity is removed, a new one made from the type.</summary>
-    void SetBlock(int blockId, BlockPos pos);
 }
 
 /// <summary>32 x 32 x 32 blocks.</summary>

@@ -5,12 +5,11 @@ using Vintagestory.Server;
 
 namespace Vintagestory.API.Common.Entities;
 
-public enum EnumDespawnReason { Death, Combusted, OutOfRange, PickedUp, Unload, Disconnect, Expire, Removed }
+public enum EnumDespawnReason { Removed }
 
 public class EntityDespawnData
 {
     public EnumDespawnReason Reason;
-    public DamageSource? DamageSourceForDeath;
 }
 
 /// <summary>Where an entity is and how it faces and moves (blocks, radians, blocks per tick).</summary>
@@ -61,7 +60,6 @@ public class EntityServerProperties : EntitySidedProperties { }
 /// </summary>
 public class Entity
 {
-    public long EntityId;
     public ICoreAPI Api = null!;
     public IWorldAccessor World = null!;
     public AssetLocation Code = null!;
@@ -122,15 +120,6 @@ public class Entity
     public virtual void OnEntityDespawn(EntityDespawnData despawn)
     {
         foreach (var behavior in SidedProperties.Behaviors.ToArray()) behavior.OnEntityDespawn(despawn);
-    }
-
-    /// <summary>Kills the entity: not alive, its behaviours told, despawn reason set.</summary>
-    public virtual void Die(EnumDespawnReason reason = EnumDespawnReason.Death, DamageSource? damageSourceForDeath = null)
-    {
-        if (!Alive) return;
-        Alive = false;
-        DespawnReason = new EntityDespawnData { Reason = reason, DamageSourceForDeath = damageSourceForDeath };
-        foreach (var behavior in SidedProperties.Behaviors.ToArray()) behavior.OnEntityDeath(damageSourceForDeath!);
     }
 
     public void AddBehavior(EntityBehavior behavior) => SidedProperties.Behaviors.Add(behavior);

@@ -4,19 +4,15 @@ namespace Vintagestory.API.Common;
 public class ItemStack
 {
     public CollectibleObject Collectible;
-    public int StackSize;
-
     public ItemStack(CollectibleObject collectible, int stackSize = 1)
     {
         Collectible = collectible;
-        StackSize = stackSize;
     }
 }
 
 public class ItemSlot
 {
     public ItemStack? Itemstack;
-    public bool Empty => Itemstack == null;
 }
 
 /// <summary>A slot for a skill, not an item.</summary>
@@ -24,7 +20,6 @@ public class ItemSlotSkill : ItemSlot { }
 
 public interface IInventory
 {
-    string ClassName { get; }
     int Count { get; }
     ItemSlot this[int slotId] { get; }
 }
@@ -37,10 +32,8 @@ public class InventoryGeneric : IInventory
     {
         slots = new ItemSlot[quantitySlots];
         for (int i = 0; i < quantitySlots; i++) slots[i] = new ItemSlot();
-        ClassName = className;
     }
 
-    public string ClassName { get; }
     public int Count => slots.Length;
     public ItemSlot this[int slotId] => slots[slotId];
 }

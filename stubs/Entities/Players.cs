@@ -6,7 +6,7 @@ using Vintagestory.API.Server;
 
 namespace Vintagestory.API.Common
 {
-    public enum EnumGameMode { Guest, Survival, Creative, Spectator }
+    public enum EnumGameMode { Survival, Creative }
 
     public interface IPlayer
     {
@@ -24,7 +24,7 @@ namespace Vintagestory.API.Common
 
 namespace Vintagestory.API.Server
 {
-    public enum EnumClientState { Connecting, Connected, Playing, Offline }
+    public enum EnumClientState { Playing }
 
     public interface IServerPlayer : IPlayer
     {

@@ -10,7 +10,6 @@ public class CompositeShape
 
 public class ShapeElement
 {
-    public string? Name;
     public string? StepParentName;
 }
 
@@ -37,7 +36,6 @@ public interface IAttachableToEntity
 /// <summary>A shape's named attachment point, in model units and degrees.</summary>
 public class AttachmentPoint
 {
-    public string? Code;
     public double PosX, PosY, PosZ;
     public double RotationX, RotationY, RotationZ;
 }
@@ -64,9 +62,4 @@ public interface IAnimationManager
 {
     /// <summary>Null while the entity has no animator.</summary>
     IAnimator? Animator { get; set; }
-}
-
-public class AnimationManager : IAnimationManager
-{
-    public IAnimator? Animator { get; set; }
 }

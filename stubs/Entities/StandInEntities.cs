@@ -15,8 +15,6 @@ namespace Vintagestory.Server;
 /// </summary>
 public static class StandInEntities
 {
-    static long lastEntityId;
-
     /// <summary>The type of dropped items.</summary>
     public static readonly EntityProperties ItemType = new() { Code = new AssetLocation("game:item"), Class = "EntityItem", SelectionBoxSize = new Vec2f(0.25f, 0.25f) };
 
@@ -50,7 +48,6 @@ public static class StandInEntities
     public static Entity Spawn(ICoreAPI api, EntityProperties type, Vec3d pos, Action<Entity>? setUp = null, bool loaded = false)
     {
         var entity = (Entity)Activator.CreateInstance(EntityClass(api, type.Class))!;
-        entity.EntityId = Interlocked.Increment(ref lastEntityId);
         entity.Pos.SetPos(pos.X, pos.Y, pos.Z);
         setUp?.Invoke(entity);
         entity.Initialize(type, api, 0);
@@ -64,10 +61,6 @@ public static class StandInEntities
         else events?.FireEntitySpawn(entity);
         return entity;
     }
-
-    /// <summary>Drops the stack at the position.</summary>
-    public static EntityItem SpawnItem(ICoreAPI api, ItemStack stack, Vec3d pos, bool loaded = false)
-        => (EntityItem)Spawn(api, ItemType, pos, entity => ((EntityItem)entity).Itemstack = stack, loaded);
 
     static Type EntityClass(ICoreAPI api, string className)
         => (api as StandInApi)?.Classes.EntityClasses.GetValueOrDefault(className)

@@ -62,14 +62,9 @@ public static class GL
 
     static ShaderProgram? Program(int program) => Rec.Programs.GetValueOrDefault(program);
 
-    public static int GenTexture()
-    {
-        int name = Rec.NewName();
-        Rec.Textures.Add(name);
-        return name;
-    }
+    public static int GenTexture() => Rec.NewName();
 
-    public static void DeleteTexture(int texture) => Rec.Textures.Remove(texture);
+    public static void DeleteTexture(int texture) { }
 
     public static void BindTexture(TextureTarget target, int texture) => Rec.BoundTextures[(Rec.ActiveUnit, target)] = texture;
 
@@ -80,8 +75,7 @@ public static class GL
     public static void PixelStore(PixelStoreParameter pname, int param) => Rec.UnpackAlignment = param;
 
     public static void TexImage3D(TextureTarget target, int level, PixelInternalFormat internalformat, int width, int height, int depth,
-        int border, PixelFormat format, PixelType type, float[] pixels) =>
-        Rec.TextureImages[Rec.BoundTextures.GetValueOrDefault((Rec.ActiveUnit, target))] = (width, height, depth);
+        int border, PixelFormat format, PixelType type, float[] pixels) { }
 
     public static void TexParameter(TextureTarget target, TextureParameterName pname, int param) { }
 

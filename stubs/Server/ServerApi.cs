@@ -47,13 +47,8 @@ namespace Vintagestory.Server
     /// <summary>The server's map; the host's block entities report changes here.</summary>
     public class ServerWorldMap
     {
-        public int MarkedDirtyCount { get; private set; }
-
-        /// <summary>Called by BlockEntity.MarkDirty on the server (patchable: never inlined).</summary>
+        /// <summary>The game calls this when a block entity changes (patchable: never inlined).</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public void MarkBlockEntityDirty(BlockPos pos)
-        {
-            MarkedDirtyCount++;
-        }
+        public void MarkBlockEntityDirty(BlockPos pos) { }
     }
 }

@@ -62,13 +62,8 @@ public class StandInEvents : IServerEventAPI, IClientEventAPI
             renderer.OnRenderFrame(deltaTime, stage);
     }
 
-    /// <summary>Reloads shaders as the player's reload key does; true when every handler succeeded.</summary>
-    public bool FireReloadShader()
-        => ReloadShader?.GetInvocationList().Cast<Func<bool>>().Aggregate(true, (ok, handler) => handler() && ok) ?? true;
-
     public void FireChunkDirty(Vec3i chunkCoord, IWorldChunk chunk, EnumChunkDirtyReason reason) => ChunkDirty?.Invoke(chunkCoord, chunk, reason);
     public void FireChunkColumnUnloaded(Vec3i chunkCoord) => ChunkColumnUnloaded?.Invoke(chunkCoord);
-    public void FirePlayerDisconnect(IServerPlayer player) => PlayerDisconnect?.Invoke(player);
     public void FireEntitySpawn(Entity entity) => OnEntitySpawn?.Invoke(entity);
     public void FireEntityLoaded(Entity entity) => OnEntityLoaded?.Invoke(entity);
 }

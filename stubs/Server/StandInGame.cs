@@ -141,21 +141,6 @@ public class StandInGame : IDisposable
     }
 
     /// <summary>Disconnects the player: its entities despawn, then PlayerDisconnect on the server; no more packets.</summary>
-    public void Leave()
-    {
-        if (ServerPlayer == null) return;
-        Server.Network.ClientsByPlayerUid.Remove(ServerPlayer.PlayerUID);
-        foreach (var (world, player) in new[] { (Server.World, ServerPlayer), (Client.World, ClientPlayer!) })
-        {
-            world.RemovePlayer(player);
-            world.LoadedEntities.Remove(player.Entity);
-            player.Entity.OnEntityDespawn(new EntityDespawnData { Reason = EnumDespawnReason.Disconnect });
-        }
-        Client.World.Player = null;
-        Server.Event.FirePlayerDisconnect(ServerPlayer);
-        ServerPlayer = ClientPlayer = null;
-    }
-
     /// <summary>Places the block type with the code (e.g. "game:chimney") on both sides; "game:air" removes.</summary>
     public void SetBlock(string code, BlockPos pos)
     {
@@ -219,14 +204,12 @@ public class StandInGame : IDisposable
 
     void ServerTick()
     {
-        Server.World.ElapsedMilliseconds = ElapsedMilliseconds;
         Server.Event.Tick(ElapsedMilliseconds);
         Server.World.TickEntities(ServerTickMilliseconds / 1000f);
     }
 
     void ClientFrame(float seconds)
     {
-        Client.World.ElapsedMilliseconds = ElapsedMilliseconds;
         Client.Network.DeliverPending();
         Client.Event.Tick(ElapsedMilliseconds);
         Client.World.TickEntities(seconds);

@@ -20,7 +20,6 @@ public class StandInNetwork : IServerNetworkAPI, IClientNetworkAPI
     /// <summary>Server side: each connected player's client network, by player UID.</summary>
     public readonly Dictionary<string, StandInNetwork> ClientsByPlayerUid = new();
     public long PacketsSent { get; private set; }
-    public long BytesSent { get; private set; }
 
     public INetworkChannel RegisterChannel(string channelName) => channels[channelName] = new Channel(this, channelName);
 
@@ -81,7 +80,6 @@ public class StandInNetwork : IServerNetworkAPI, IClientNetworkAPI
         {
             client.inbox.Enqueue((ChannelName, type, data));
             network.PacketsSent++;
-            network.BytesSent += data.Length;
         }
 
         public void Deliver(Type type, byte[] data)

@@ -24,7 +24,6 @@ public class StandInWorld : IServerWorldAccessor, IClientWorldAccessor, IBlockAc
     public float Temperature = 15;
     public Vec3d Wind = new();
     /// <summary>Server side only.</summary>
-    public ServerWorldMap? WorldMap;
     public IAsyncParticleManager? AsyncParticleManager;
 
     readonly StandInApi api;
@@ -43,25 +42,20 @@ public class StandInWorld : IServerWorldAccessor, IClientWorldAccessor, IBlockAc
         Rand = new Random(seed);
         (MapSizeX, MapSizeY, MapSizeZ) = (mapSizeX, mapSizeY, mapSizeZ);
         Add(new Block { Code = new AssetLocation("game:air") });
-        if (api.Side == EnumAppSide.Server) WorldMap = new ServerWorldMap();
     }
 
     public EnumAppSide Side => api.Side;
-    public ICoreAPI Api => api;
     public IBlockAccessor BlockAccessor => this;
     public Random Rand { get; }
-    public long ElapsedMilliseconds { get; set; }
     public List<CollectibleObject> Collectibles { get; } = new();
     public IPlayer[] AllOnlinePlayers => onlinePlayers;
     public IClientPlayer? Player { get; set; }
-    public IEnumerable<BlockEntity> BlockEntities => blockEntities.Values;
     /// <summary>The entities this side holds and ticks.</summary>
     public readonly List<Entity> LoadedEntities = new();
 
     public IPlayer? PlayerByUid(string playerUid) => players.Find(p => p.PlayerUID == playerUid);
 
     public void AddPlayer(IPlayer player) { players.Add(player); onlinePlayers = players.ToArray(); }
-    public void RemovePlayer(IPlayer player) { players.Remove(player); onlinePlayers = players.ToArray(); }
 
     public bool IsFullyLoadedChunk(BlockPos pos) => GetChunkAtBlockPos(pos) != null;
 

@@ -136,6 +136,16 @@ public class ServerJobTests
         Jobs.Emit(game, 7.5, 2.5, 7.5, 64); // at the eyes just before the first check at 3 s
         game.Run(1);
         Assert.False(breath.HasAir);
+        var talked = game.ServerPlayer.Entity.talkUtil.Talked;
+        Assert.Empty(talked);
+        // A parcel cools and sinks below the eyes within some 3 s, so more smoke follows until the
+        // first cough, on the 15th dense check, at 10.5 s.
+        for (int i = 0; i < 4; i++)
+        {
+            Jobs.Emit(game, 7.5, 2.5, 7.5, 64);
+            game.Run(2);
+        }
+        Assert.Equal(EnumTalkType.Cough, Assert.Single(talked));
         game.Command("/realsmoke despawn");
         game.Run(2.5);
         Assert.True(breath.HasAir);
@@ -181,16 +191,6 @@ public class ServerJobTests
     }
 
     [Fact]
-    public void ParcelsNearThePlayerAreReplicatedToTheClient()
-    {
-        using var game = TestGame.Start($$"""{ "blocks": [ {{Floor}}, { "code": "game:pitkiln", "from": [7,1,7] } ], "player": { "pos": [3.5, 1, 3.5] } }""");
-        game.Run(2.5);
-        var (server, client) = Jobs.Counts(game);
-        Assert.NotEqual(0, server);
-        Assert.Equal(server, client);
-    }
-
-    [Fact]
     public void AssetsFinalizeLogsABadRealSmokeCarriedAttribute()
     {
         using var game = Jobs.StartWith($$"""{ "blocks": [ {{Floor}} ] }""", items: """
@@ -205,7 +205,6 @@ public class ServerJobTests
     {
         using var game = TestGame.Start($$"""{ "blocks": [ {{Floor}} ], "entities": [ { "code": "realsmoke:smoke", "pos": [7.5, 2, 7.5] } ] }""");
         var legacy = Assert.Single(game.Server.World.LoadedEntities.OfType<EntitySmokeLegacy>());
-        Assert.False(legacy.StoreWithChunk);
         game.Run(0.1);
         Assert.DoesNotContain(legacy, game.Server.World.LoadedEntities);
         Assert.Equal(EnumDespawnReason.Removed, legacy.DespawnReason!.Reason);

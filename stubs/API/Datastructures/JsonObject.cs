@@ -29,8 +29,6 @@ public class JsonObject
 
     public float AsFloat(float defaultValue = 0f) => IsNumber ? (float)Token! : defaultValue;
 
-    public double AsDouble(double defaultValue = 0) => IsNumber ? (double)Token! : defaultValue;
-
     /// <summary>A bool, or a string "true"/"false" in any case.</summary>
     public bool AsBool(bool defaultValue = false) => Token?.Type switch
     {

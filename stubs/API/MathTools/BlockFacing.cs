@@ -42,6 +42,4 @@ public class BlockFacing
     /// <summary>The face whose code starts with the text's first letter ("n", "east" ...), or null.</summary>
     public static BlockFacing? FromFirstLetter(string text) =>
         text.Length == 0 ? null : Array.Find(ALLFACES, f => f.Code[0] == char.ToLowerInvariant(text[0]));
-
-    public override string ToString() => Code;
 }

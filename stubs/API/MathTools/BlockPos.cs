@@ -9,8 +9,6 @@ public class BlockPos : IEquatable<BlockPos>
     /// <summary>Y as stored; with a single dimension it is Y itself.</summary>
     public int InternalY => Y;
 
-    public BlockPos() { }
-
     /// <summary>The origin of the given dimension (only dimension 0 exists here).</summary>
     public BlockPos(int dimension) { }
 

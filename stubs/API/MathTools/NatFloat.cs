@@ -22,7 +22,6 @@ public class NatFloat
 
 public enum EnumTransformFunction
 {
-    IDENTICAL,
     LINEAR,
     QUADRATIC
 }
@@ -30,21 +29,7 @@ public enum EnumTransformFunction
 /// <summary>A value that changes from its first value as the sequence (usually seconds alive) grows.</summary>
 public class EvolvingNatFloat
 {
-    public EnumTransformFunction transform;
-    public float factor;
-
-    public EvolvingNatFloat(EnumTransformFunction transform, float factor)
-    {
-        this.transform = transform;
-        this.factor = factor;
-    }
+    public EvolvingNatFloat(EnumTransformFunction transform, float factor) { }
 
     public static EvolvingNatFloat create(EnumTransformFunction transform, float factor) => new(transform, factor);
-
-    public float nextFloat(float firstvalue, float sequence) => transform switch
-    {
-        EnumTransformFunction.LINEAR => firstvalue + factor * sequence,
-        EnumTransformFunction.QUADRATIC => firstvalue + factor * sequence * sequence,
-        _ => firstvalue
-    };
 }

@@ -22,13 +22,7 @@ public class Vec3d
 
     public Vec3d Set(Vec3d other) => Set(other.X, other.Y, other.Z);
 
-    public double Length() => Math.Sqrt(X * X + Y * Y + Z * Z);
-
     public static Vec3d operator +(Vec3d a, Vec3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-
-    public static Vec3d operator -(Vec3d a, Vec3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-
-    public override string ToString() => $"x={X}, y={Y}, z={Z}";
 }
 
 public class Vec3f
@@ -61,8 +55,6 @@ public class Vec3i : IEquatable<Vec3i>
 {
     public int X, Y, Z;
 
-    public Vec3i() { }
-
     public Vec3i(int x, int y, int z) { X = x; Y = y; Z = z; }
 
     public static Vec3i operator *(Vec3i a, int factor) => new(a.X * factor, a.Y * factor, a.Z * factor);
@@ -80,8 +72,6 @@ public class Vec4f
 {
     public float X, Y, Z, W;
 
-    public Vec4f() { }
-
     public Vec4f(float x, float y, float z, float w) { X = x; Y = y; Z = z; W = w; }
 }
 
@@ -90,8 +80,6 @@ public struct FastVec3d
     public double X, Y, Z;
 
     public FastVec3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-
-    public override readonly string ToString() => $"x={X}, y={Y}, z={Z}";
 }
 
 public struct FastVec3f : IEquatable<FastVec3f>
