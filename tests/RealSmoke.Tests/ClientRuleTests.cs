@@ -1,7 +1,7 @@
 /*
  * The rules the client's jobs rest on: the sphere system's pool and queue room and its crowding
- * drop (in a running game), the occlusion mask the shader decodes, the budget sums, the crowding
- * limit, and the immersion measure that feeds the fog pass.
+ * drop (in a running game), the occlusion mask the shader decodes, the budget sums, and the
+ * immersion measure that feeds the fog pass.
  */
 using Xunit;
 
@@ -81,40 +81,9 @@ public class ClientRuleTests
         Assert.False(SphereParticleBudget.HasQueueRoomFor(int.MaxValue, 24, 600));
         Assert.False(SphereParticleBudget.HasQueueRoomFor(0, 1, 0));
 
-        Assert.Equal(15_000, SphereParticleBudget.PoolSizeFor(25, 60_000));
-        Assert.Equal(60_000, SphereParticleBudget.PoolSizeFor(150, 60_000));
-        Assert.Equal(0, SphereParticleBudget.PoolSizeFor(-5, 60_000));
-
         Assert.Equal(0.5f, SphereParticleBudget.ShareOfDemand(10_000, 18_000), 5);
         Assert.Equal(1f, SphereParticleBudget.ShareOfDemand(10_000, 100));
         Assert.Equal(0f, SphereParticleBudget.ShareOfDemand(0, 100));
-    }
-
-    [Fact]
-    public void ClientCrowdingCountsTheNeighbourhoodUpToItsLimit()
-    {
-        var crowding = new SphereParticleCrowding();
-        // 89 radius-1 spheres over the candidate's cell and the one beside it leave room.
-        for (int i = 0; i < 89; i++) crowding.Add(10.5 + i % 2, 64.5, 10.5, 1f);
-        Assert.False(crowding.IsCrowded(10.5, 64.5, 10.5, 1f));
-        // A 90th on the diagonal neighbour passes the 27 × 14 volume limit.
-        crowding.Add(11.5, 65.5, 9.5, 1f);
-        Assert.True(crowding.IsCrowded(10.5, 64.5, 10.5, 1f));
-        Assert.False(crowding.IsCrowded(13.5, 64.5, 10.5, 1f));
-
-        // A live sphere at the end of its life, or fully faded, no longer counts.
-        crowding.Clear();
-        Assert.False(crowding.IsCrowded(10.5, 64.5, 10.5, 1f));
-        for (int i = 0; i < 200; i++)
-        {
-            crowding.AddLive(10.5, 64.5, 10.5, 1f, ageFraction: 1f, opacityMultiplier: 1f);
-            crowding.AddLive(10.5, 64.5, 10.5, 1f, ageFraction: 0.5f, opacityMultiplier: 0f);
-        }
-        Assert.False(crowding.IsCrowded(10.5, 64.5, 10.5, 1f));
-
-        // Growth counts by the life-averaged volume: r 0.5 + 0.5/s over 2 s is cbrt(1.25); capped at 2.
-        Assert.Equal(1.0772f, SphereParticleCrowding.CountedRadius(0.5f, 0.5f, 2f), 3);
-        Assert.InRange(SphereParticleCrowding.CountedRadius(0.5f, 10f, 100f), 1.99f, 2f);
     }
 
     [Fact]

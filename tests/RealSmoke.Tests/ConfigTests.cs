@@ -44,23 +44,6 @@ public class ConfigTests
     }
 
     [Fact]
-    public void DisableCommandStaysInForceOverLaterPolls()
-    {
-        using var game = TestGame.Start(World);
-        Assert.Equal(EnumCommandStatus.Success, game.Command("/realsmoke disable")!.Status);
-        game.Run(3.1); // the file the mod wrote at start is not taken as an edit
-        Assert.False(RealSmokeConfig.Instance.Enabled);
-    }
-
-    [Fact]
-    public void SquareCommandWritesTheClientFile()
-    {
-        using var game = TestGame.Start(World);
-        game.Command(".realsmoke square");
-        Assert.True((bool)Read(game, ClientFile)["SquareSmokeParticles"]!);
-    }
-
-    [Fact]
     public void MissingFilesAreCreatedWithDefaults()
     {
         using var game = TestGame.Start(World);

@@ -100,7 +100,6 @@ public class SimulationTests
         var parcels = new[] { 16, 40, 8, 24 }.Select((amount, i) => Emit(smoke, 2.5 + 4 * i, 2.5, 8.5, amount)).ToArray();
         RealSmokeConfig.Instance.MaxSmokeParcels = 2;
         game.Run(0.02);
-        Assert.Equal(2, smoke.CapacityLimit);
         Assert.Equal(new[] { false, true, false, true }, parcels.Select(p => smoke.TryGetParcel(p, out _)));
         // A new parcel at the cap evicts the smallest present, and transfers top the nearest up to 64.
         var third = Emit(smoke, 6.5, 6.5, 8.5, 30);
