@@ -70,10 +70,7 @@ public class RenderAPI : IRenderAPI
     public float[] CurrentModelviewMatrix => ToFloats(modelview, modelviewf);
     public float[] CameraMatrixOriginf => ToFloats(CameraMatrixOrigin, cameraOriginf);
 
-    public MeshRef UploadMesh(MeshData data)
-    {
-        return new MeshRef(data);
-    }
+    public MeshRef UploadMesh(MeshData data) => new(data);
 
     public void UpdateMesh(MeshRef meshRef, MeshData updatedata) => meshRef.LastUpdate = updatedata;
 

@@ -4,6 +4,7 @@ namespace Vintagestory.API.Common;
 public class ItemStack
 {
     public CollectibleObject Collectible;
+
     public ItemStack(CollectibleObject collectible, int stackSize = 1)
     {
         Collectible = collectible;

@@ -44,7 +44,7 @@ namespace Vintagestory.API.Server
 
 namespace Vintagestory.Server
 {
-    /// <summary>The server's map; the host's block entities report changes here.</summary>
+    /// <summary>The server's map; the mod patches its block entity change report.</summary>
     public class ServerWorldMap
     {
         /// <summary>The game calls this when a block entity changes (patchable: never inlined).</summary>

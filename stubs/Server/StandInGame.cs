@@ -140,7 +140,6 @@ public class StandInGame : IDisposable
         Server.Network.ClientsByPlayerUid[playerUid] = Client.Network;
     }
 
-    /// <summary>Disconnects the player: its entities despawn, then PlayerDisconnect on the server; no more packets.</summary>
     /// <summary>Places the block type with the code (e.g. "game:chimney") on both sides; "game:air" removes.</summary>
     public void SetBlock(string code, BlockPos pos)
     {

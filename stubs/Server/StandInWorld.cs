@@ -23,7 +23,6 @@ public class StandInWorld : IServerWorldAccessor, IClientWorldAccessor, IBlockAc
     public readonly List<Item> Items = new();
     public float Temperature = 15;
     public Vec3d Wind = new();
-    /// <summary>Server side only.</summary>
     public IAsyncParticleManager? AsyncParticleManager;
 
     readonly StandInApi api;
