@@ -252,8 +252,9 @@ internal static class Jobs
     /// <summary>There is smoke, and every parcel is where it should be.</summary>
     public static void AllParcels(StandInGame game, Func<SmokeParcelState, bool> where)
     {
-        Assert.NotEmpty(Parcels(game));
-        Assert.All(Parcels(game), p => Assert.True(where(p), $"parcel at {p.Position}"));
+        var parcels = Parcels(game);
+        Assert.NotEmpty(parcels);
+        Assert.All(parcels, p => Assert.True(where(p), $"parcel at {p.Position}"));
     }
 
     public static bool Near(SmokeParcelState parcel, double x, double z, double range)
