@@ -75,7 +75,7 @@ public class BlockEntityBehaviorRealGasPump : BlockEntityBehavior
             TimeSinceOutputCheck = 0;
         }
 
-        if (IsWorking()) PumpGas();
+        if (IsWorking != null && IsWorking()) PumpGas();
     }
 
     private void DetermineValidOutputLocations()

@@ -51,7 +51,7 @@ public static class CustomEvolvingNatFloat
             {
                 transformed = 0;
             }
-            return (float)(transformed * maximumValue);
-        }, frequency, maximumValue);
+            return (float)(transformed * factor);
+        }, maximumValue, maximumValue);
     }
 }

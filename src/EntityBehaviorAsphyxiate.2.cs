@@ -83,6 +83,8 @@ public class EntityBehaviorAsphyxiate : EntityBehavior
                 if (_timeOutOfGas >= 2f) // reset state if out of gas for time
                     Reset();
             }
+            // A clear recheck drops the single high reading that armed it.
+            _secondCheck = false;
             return;
         }
         else if (!_isInGas && !_secondCheck)

@@ -101,6 +101,8 @@ public class EntityBehaviorAsphyxiate: EntityBehavior
 					Reset();
 				}
 			}
+			// A low recheck drops the single dense reading that armed it.
+			_secondCheck = false;
 			return;
 		}
 

@@ -175,7 +175,7 @@ namespace RealSmoke
 			// If collision handling cut the vertical speed, the pre-collision vertical speed is
 			// restored, clamped to -0.5..1. This keeps gas rising or sinking while it slides along
 			// a wall.
-			if (Math.Abs(motion.Y) < Math.Abs(motionBeforeCollide.Y))
+			if (Math.Abs(pos.Motion.Y) < Math.Abs(motion.Y))
 				pos.Motion.Y = GameMath.Clamp(motionBeforeCollide.Y, -0.5, 1);
 
 			entity.SidedPos.SetFrom(newPos);
@@ -421,7 +421,7 @@ namespace RealSmoke
 			if (motion.LengthSq() < 0.000001f) return false;
 
 			// Normalize motion direction for probing
-			Vec3d motionDir = motion.Normalize();
+			Vec3d motionDir = motion.Clone().Normalize();
 
 			// Primary direction test - if we have clear space, no need to redirect
 			Vec3d testPos = currentPosition.XYZ + (motionDir * 0.05f);
@@ -447,7 +447,7 @@ namespace RealSmoke
 
 				if (!Collides(nearbyCollisionBoxes, checkPos) && !Collides(nearbyCollisionBoxes, checkPos2))
 				{
-					if (((EntityGasBase)entity).Buoyancy() > 0 && dir.Y > 0.5) break;//if we are lighter than air, and we found an upward escape, then use it.
+					if (((EntityGasBase)entity).Buoyancy() > 0 && dir.Y > 0.5) { bestDirection = dir; break; }//if we are lighter than air, and we found an upward escape, then use it.
 
 					float escapeScore = (float)(dir.Dot(motionDir));
 					if (escapeScore > bestDot)

@@ -119,7 +119,7 @@ public abstract class EntityGasBase : Entity
     {
         // Zero at Volume 1 or more. For example, Amount 10, kelvin value 300 and Volume 0.5 give
         // 10*300/0.5 = 6000.
-        get { return Volume >= 1 ? 0 : Amount * _temperatureKelvin / (1f - Volume); }
+        get { return Volume >= 1 ? 0 : Amount * _temperatureKelvin / Volume; }
     }
 
     public float Pressure { get { return _pressure; } }
@@ -336,12 +336,12 @@ public abstract class EntityGasBase : Entity
 
     protected float FromKelvin(float kelvin)
     {
-        return kelvin + 273.15f;
+        return kelvin - 273.15f;
     }
 
     protected float ToKelvin(float celsius)
     {
-        return celsius - 273.15f;
+        return celsius + 273.15f;
     }
 
     public float Buoyancy() { return Buoyancy(Temperature, EnvironmentTemperature, Density); }

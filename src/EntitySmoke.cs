@@ -211,6 +211,8 @@ namespace RealSmoke
                 // Client should keep track of unrecieved updates to determine when to stop emitting particles
                 // Client only
 
+                // Server updates arriving again, as after a lag spike, bring the particles back.
+                if (_clientDespawned && Math.Abs(Lifetime - _clientLastKnownLifetime) >= 0.0001) _clientDespawned = false;
                 if (!RealSmokeConfig.Instance.Enabled || _clientDespawned || Deactivated) return;
 
                 sinceLastClientBaseTick += deltaTime;

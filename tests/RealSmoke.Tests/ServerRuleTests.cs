@@ -2,7 +2,7 @@
  * The rules and error paths the server jobs rest on: when a vent is refused and when a fire is put
  * out, the debug radius and the privilege, the query API's inputs and thread, the pump's idle
  * cases, which carried smoke the config switches off, bad smoke attributes on items and entities,
- * asphyxiation outside survival, and the replication range.
+ * asphyxiation outside survival and after a clear recheck, and the replication range.
  */
 using RealSmoke.Config;
 using RealSmoke.Smoke;
@@ -151,6 +151,22 @@ public class ServerRuleTests
         Assert.False(breath.HasAir);
         game.ServerPlayer.CurrentGameMode = EnumGameMode.Creative;
         game.Run(0.05);
+        Assert.True(breath.HasAir);
+    }
+
+    [Fact]
+    public void AClearRecheckDropsTheFirstDenseReading()
+    {
+        using var game = TestGame.Start(Jobs.Cell);
+        var breath = game.ServerPlayer!.Entity.GetBehavior<EntityBehaviorBreathe>()!;
+        game.Run(2.8);
+        Jobs.Emit(game, 7.5, 2.5, 7.5, 64); // dense at the first check, 3 s
+        game.Run(0.4);
+        game.Command("/realsmoke despawn"); // clear at the recheck, 3.5 s
+        game.Run(0.3);
+        // Sampling is back to every 3 s, so this smoke is not read at 4 s.
+        Jobs.Emit(game, 7.5, 2.5, 7.5, 64);
+        game.Run(0.6);
         Assert.True(breath.HasAir);
     }
 
