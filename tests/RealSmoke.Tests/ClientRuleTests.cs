@@ -1,8 +1,9 @@
 /*
  * The rules the client's jobs rest on: the sphere system's pool and queue room and its crowding
- * drop (in a running game), the occlusion mask the shader decodes, the budget sums, and the
- * immersion measure that feeds the fog pass.
+ * drop (in a running game), the occlusion mask the shader decodes, the budget sums, the
+ * immersion measure that feeds the fog pass, and the replica store's revisions.
  */
+using RealSmoke.Smoke.Simulation;
 using Xunit;
 
 namespace RealSmoke.Tests;
@@ -84,6 +85,30 @@ public class ClientRuleTests
         Assert.Equal(0.5f, SphereParticleBudget.ShareOfDemand(10_000, 18_000), 5);
         Assert.Equal(1f, SphereParticleBudget.ShareOfDemand(10_000, 100));
         Assert.Equal(0f, SphereParticleBudget.ShareOfDemand(0, 100));
+    }
+
+    [Fact]
+    public void ClientReplicaStoreDecodesEveryRecordOfARevisionThatANewerOneOvertakes()
+    {
+        const int length = SmokeParcelRecordCodec.RecordLength;
+        SmokeParcelReplicationBatch Part(uint revision, int index, int count, params byte[] slots)
+        {
+            var packed = new byte[slots.Length * length];
+            for (int i = 0; i < slots.Length; i++)
+            {
+                SmokeParcelRecordCodec.Write(packed.AsSpan(i * length, length), default,
+                    new SmokeParcelReplicationSource(slots[i], 64, 0, 0, 0, 0, 10, 0, 0, 0, 0, false));
+                packed[i * length] = slots[i]; // a record starts with its handle's slot
+            }
+            return new SmokeParcelReplicationBatch { Revision = revision, PartIndex = index, PartCount = count, PackedRecords = packed };
+        }
+        var store = new SmokeParcelReplicaStore();
+        store.Queue(Part(1, 0, 2, 1, 2));
+        store.Queue(Part(1, 1, 2, 3));
+        Assert.False(store.AdvancePending(1));
+        store.Queue(Part(2, 0, 1, 4));
+        Assert.True(store.AdvancePending(1));
+        Assert.Equal((1u, 3), (store.Revision, store.Count));
     }
 
     [Fact]

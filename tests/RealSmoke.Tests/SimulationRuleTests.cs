@@ -72,7 +72,7 @@ public class SimulationRuleTests
     }
 
     [Fact]
-    public void MergingWeighsByAmountAddsEnergyAndTransferTopsUpTo64()
+    public void MergingWeighsByAmountAddsEnergyAndTransferAddsWholeUnitsUpTo64()
     {
         var target = Parcel(30, x: 10) with { Energy = 900, CarbonContent = 1, SourceBlockHeight = 5, HighestBlockHeightReached = 6, WindShelteredSteps = 2 };
         var incoming = Parcel(10, x: 14) with { Energy = 100, SourceBlockHeight = 3, HighestBlockHeightReached = 9, WindShelteredSteps = 12 };
@@ -83,9 +83,10 @@ public class SimulationRuleTests
         Assert.Equal(target.Amount, merged.Amount);
 
         var result = SmokeParcelOperations.TransferInto(Parcel(50.7f) with { Energy = 0 }, 20, 20, new SmokeContent(1, 0, 0));
-        Assert.Equal((64f, 14, 6), (result.State.Amount, result.TransferredAmount, result.RemainingAmount));
-        Assert.Equal(14 / 64f, result.State.CarbonContent, 5);
-        Assert.Equal(SmokeThermodynamics.Energy(20, 14), result.State.Energy);
+        // The target keeps its 0.7; 13 whole units fit beside it.
+        Assert.Equal((63.7f, 13, 7), (result.State.Amount, result.TransferredAmount, result.RemainingAmount));
+        Assert.Equal(13 / 63f, result.State.CarbonContent, 5);
+        Assert.Equal(SmokeThermodynamics.Energy(20, 13), result.State.Energy);
     }
 
     [Fact]

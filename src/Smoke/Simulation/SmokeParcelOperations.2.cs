@@ -353,17 +353,16 @@ public static class SmokeParcelOperations
         float temperature,
         SmokeContent arrivingContent)
     {
-        // The target amount is truncated to an integer here, so a fractional part is dropped from
-        // the result.
-        int targetAmount = Math.Clamp((int)target.Amount, 0, MaximumAmount);
-        int remainingCapacity = MaximumAmount - targetAmount;
+        // The target amount keeps its fraction; only whole units fit into the room left.
+        float targetAmount = Math.Clamp(target.Amount, 0f, MaximumAmount);
+        int remainingCapacity = (int)(MaximumAmount - targetAmount);
         int transferredAmount = Math.Min(Math.Max(offeredAmount, 0), remainingCapacity);
-        int resultingAmount = targetAmount + transferredAmount;
+        float resultingAmount = targetAmount + transferredAmount;
         SmokeContent resultingContent = new SmokeContent(
             target.CarbonContent,
             target.MoistureContent,
             target.UnburntContent)
-            .Mix(arrivingContent, transferredAmount, resultingAmount);
+            .Mix(arrivingContent, transferredAmount, (int)resultingAmount);
         // Energy for the added smoke comes from the arrival temperature; a non-finite temperature
         // adds the amount with no heat.
         float transferredEnergy = float.IsFinite(temperature)
@@ -442,12 +441,11 @@ public static class SmokeParcelOperations
         float incomingAmount,
         float totalAmount)
     {
-        // Components are averaged in single precision, so large world coordinates lose precision
-        // when merged.
+        // Components are averaged in double precision, so large world coordinates keep it.
         return new FastVec3d(
-            WeightedValue((float)target.X, (float)incoming.X, targetAmount, incomingAmount, totalAmount),
-            WeightedValue((float)target.Y, (float)incoming.Y, targetAmount, incomingAmount, totalAmount),
-            WeightedValue((float)target.Z, (float)incoming.Z, targetAmount, incomingAmount, totalAmount));
+            (target.X * targetAmount + incoming.X * incomingAmount) / totalAmount,
+            (target.Y * targetAmount + incoming.Y * incomingAmount) / totalAmount,
+            (target.Z * targetAmount + incoming.Z * incomingAmount) / totalAmount);
     }
 
     private static float WeightedValue(

@@ -234,7 +234,7 @@ public static class SmokeParcelOperations
         var incomingContent = new SmokeContent(incoming.CarbonContent, incoming.MoistureContent, incoming.UnburntContent);
         var mergedContent = MergeContent(targetContent, incomingContent, target.Amount, incoming.Amount, totalAmount);
         // Positions and velocities are amount-weighted averages: 30 at x 10 merged with 10 at x 14
-        // lands at (300 + 140) / 40 = 11, computed in float precision. Energy adds. The source
+        // lands at (300 + 140) / 40 = 11, computed in double precision. Energy adds. The source
         // height takes the lower value, and the reached height and shelter count take the higher.
         // Every other field, such as timers and flags, is kept from target.
         result = target with
@@ -305,18 +305,18 @@ public static class SmokeParcelOperations
         float temperature,
         SmokeContent arrivingContent)
     {
-        // The stored amount is truncated to an integer and clamped, so a target of 50.7 counts and
-        // is stored as 50 and its fraction is dropped.
-        var targetAmount = Math.Clamp((int)target.Amount, 0, 64);
-        var remainingCapacity = 64 - targetAmount;
-        // A target at 50 offered 20 accepts 14 and reports 6 as remaining; a negative offer
+        // The stored amount is clamped and keeps its fraction; only whole units fit into the room
+        // left, so a target of 50.7 has room for 13.
+        var targetAmount = Math.Clamp(target.Amount, 0f, 64f);
+        var remainingCapacity = (int)(64f - targetAmount);
+        // A target at 50.7 offered 20 accepts 13 and reports 7 as remaining; a negative offer
         // accepts nothing.
         var transferredAmount = Math.Min(Math.Max(offeredAmount, 0), remainingCapacity);
         var mergedAmount = targetAmount + transferredAmount;
         var targetContent = new SmokeContent(target.CarbonContent, target.MoistureContent, target.UnburntContent);
-        var mergedContent = targetContent.Mix(arrivingContent, transferredAmount, mergedAmount);
+        var mergedContent = targetContent.Mix(arrivingContent, transferredAmount, (int)mergedAmount);
         // Only the accepted part brings energy, at the arriving temperature; the target's existing
-        // energy is kept unchanged even when its amount is truncated.
+        // energy is kept unchanged.
         var transferredEnergy = float.IsFinite(temperature) ? SmokeThermodynamics.Energy(temperature, transferredAmount) : 0f;
         var transferredTarget = target with
         {
@@ -375,9 +375,9 @@ public static class SmokeParcelOperations
     private static FastVec3d WeightedVector(FastVec3d target, FastVec3d incoming, float targetAmount, float incomingAmount, float totalAmount)
     {
         return new FastVec3d(
-            WeightedValue((float)target.X, (float)incoming.X, targetAmount, incomingAmount, totalAmount),
-            WeightedValue((float)target.Y, (float)incoming.Y, targetAmount, incomingAmount, totalAmount),
-            WeightedValue((float)target.Z, (float)incoming.Z, targetAmount, incomingAmount, totalAmount));
+            (target.X * targetAmount + incoming.X * incomingAmount) / totalAmount,
+            (target.Y * targetAmount + incoming.Y * incomingAmount) / totalAmount,
+            (target.Z * targetAmount + incoming.Z * incomingAmount) / totalAmount);
     }
 
     /// <summary>

@@ -257,14 +257,15 @@ public sealed class SmokeParcelReplicaStore
     }
 
     /// <summary>
-    /// Decodes up to maximumRecords records; returns true only when it commits a revision.
+    /// Decodes up to maximumRecords records, or all that are left once a newer revision is
+    /// complete; returns true only when it commits a revision.
     /// </summary>
     public bool AdvancePending(int maximumRecords,
         Action<SmokeParcelReplica>? onRecord = null)
     {
         if (!isDecoding || maximumRecords <= 0) return false;
         int decoded = 0;
-        while (decodingPartIndex < decodingPartCount && decoded < maximumRecords)
+        while (decodingPartIndex < decodingPartCount && (decoded < maximumRecords || IsNewerRevisionComplete))
         {
             byte[]? packed = decodingParts[decodingPartIndex].PackedRecords;
             if (packed == null || decodingByteOffset == packed.Length)
@@ -294,9 +295,9 @@ public sealed class SmokeParcelReplicaStore
                 decodingByteOffset = 0;
             }
         }
-        // A complete newer revision lets the partial one commit early, so decoding never falls
-        // behind indefinitely.
-        if (decodingPartIndex != decodingPartCount && !IsNewerRevisionComplete)
+        // A complete newer revision has the rest of this one decoded at once above, so decoding
+        // never falls behind indefinitely.
+        if (decodingPartIndex != decodingPartCount)
             return false;
 
         replicas.EnsureCapacity(staging.Count);
