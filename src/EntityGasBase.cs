@@ -287,7 +287,7 @@ public abstract class EntityGasBase : Entity
         double y1 = pos.Y;
         double z1 = pos.Z;
 
-        var middle = new Vec3d(pos.X + x / 2d, pos.Y + y / 2d, pos.Z + z / 2d);
+        var middle = new Vec3d(pos.X + x * d / 2d, pos.Y + y * d / 2d, pos.Z + z * d / 2d);
         if (GetBehavior<EntityBehaviorGasPhysics>().ProbableCollision(middle, (float)(d / 2d - 0.1))) return true;
 
         for (int i = 1; i < totalChecks; i++)
