@@ -226,7 +226,7 @@ public class BlockEntityBehaviorRealGasPump : BlockEntityBehavior
         // the south face bit.
         var facing = FacingToward(inputLocation, horizontalFacing);
         // 63: all six faces.
-        return facing == null ? 63
+        return facing == null ? SmokeCellFaces.AllFaces
             : SmokeCellFaces.SealedBit(facing.Index);
     }
 
