@@ -79,17 +79,16 @@ public class EntityBehaviorAsphyxiate: EntityBehavior
 
 		_accumulatedTickTime = 0.0f;
 		
-		Vec3d entityPos = entity.Pos.XYZ + entity.LocalEyePos;
+		Vec3d eyePos = entity.Pos.XYZ + entity.LocalEyePos;
 		// Moves the eye point to a block centre, e.g. 5.3 becomes 5.5.
-		var inBlock = new Vec3d(Math.Ceiling(entityPos.X) - 0.5, Math.Ceiling(entityPos.Y) - 0.5, Math.Ceiling(entityPos.Z) - 0.5);
+		var inBlock = new Vec3d(Math.Ceiling(eyePos.X) - 0.5, Math.Ceiling(eyePos.Y) - 0.5, Math.Ceiling(eyePos.Z) - 0.5);
 		
 		// Once in gas a wider cylinder is sampled, so staying in gas is judged over a larger area
 		// than entering it.
 		float distanceToCheck = _isInGas ? 1 : 0.5f;
 
-		SmokeController s = smokeController;
 		var query = new SmokeQueryCylinder(inBlock, distanceToCheck, distanceToCheck);
-		if (s.GetSmokeAmount(in query) < 8)
+		if (smokeController.GetSmokeAmount(in query) < 8)
 		{
 			if (_isInGas)
 			{
