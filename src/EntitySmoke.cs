@@ -303,11 +303,10 @@ namespace RealSmoke
             double dx = otherPos.X - thisPos.X;
             double dy = otherPos.Y - thisPos.Y;
             double dz = otherPos.Z - thisPos.Z;
-            // Holds the plain distance, not its square, so the cutoff below is one block of
-            // straight-line distance.
-            double distSq = Math.Sqrt(dx * dx + dy * dy + dz * dz);
+            // The cutoff below is one block of straight-line distance.
+            double distance = Math.Sqrt(dx * dx + dy * dy + dz * dz);
 
-            if (distSq > 1) return false;
+            if (distance > 1) return false;
 
             // Merging needs both the merge permission and room for the combined amount under
             // MaxAmount; anything else pushes the two apart instead.
