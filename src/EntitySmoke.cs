@@ -191,8 +191,8 @@ namespace RealSmoke
                 AffectOtherSmoke();
 
                 // Update highest block height
-                int posRoundedUp = (int)Math.Max(HighestBlockHeightReached, ServerPos.Y);
-                if (posRoundedUp > HighestBlockHeightReached) HighestBlockHeightReached = posRoundedUp;
+                int heightReached = (int)Math.Max(HighestBlockHeightReached, ServerPos.Y);
+                if (heightReached > HighestBlockHeightReached) HighestBlockHeightReached = heightReached;
 
                 // While interacting with another cloud this tick, it does not spread, and the
                 // spread timer is reset.
