@@ -478,9 +478,9 @@ namespace RealSmoke
             }
             else
             {
-                NatFloat size = NatFloat.createUniform(27f*adjustedTemperature/300, 12);
-                NatFloat velocity = NatFloat.createUniform(-0.2f + 0.003f * (adjustedTemperature-VHIGH_TEMP), 0.19f);
-                fireParticles = Particles.CreateEmberParticles(motion, buoyancy, size, velocity);
+                NatFloat emberHue = NatFloat.createUniform(27f*adjustedTemperature/300, 12);
+                NatFloat emberQuantity = NatFloat.createUniform(-0.2f + 0.003f * (adjustedTemperature-VHIGH_TEMP), 0.19f);
+                fireParticles = Particles.CreateEmberParticles(motion, buoyancy, emberHue, emberQuantity);
             }
 
             AdvancedParticleProperties[] particles = Particles.CreateSmokeParticles(MoistureContent, CarbonContent, UnburntContent, motion, minSize, maxSize, Outside, InSemiporousBlock, temperature, buoyancy, fireParticles);
