@@ -169,7 +169,7 @@ public static class Particles
         EvolvingNatFloat unburntSmokeDensityFade = CustomEvolvingNatFloat.CreateSinusoidal(unburntSmokeBrightness, 1);
 
         // Order is steam, fire, unburnt; callers that pick entries by index depend on this order.
-        AdvancedParticleProperties[] particles =
+        return new AdvancedParticleProperties[]
         {
             new AdvancedParticleProperties // Steam
             {
@@ -261,7 +261,6 @@ public static class Particles
                 WindAffectednes = 0
             }
         };
-        return particles;
     }
 
     /// <summary>
