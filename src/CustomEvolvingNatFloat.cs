@@ -12,16 +12,16 @@ public static class CustomEvolvingNatFloat
     {
         Register(transform);
 
-        var adding = new EvolvingNatFloat((EnumTransformFunction)CUSTOM_INDEX, factor);
+        var evolvingFloat = new EvolvingNatFloat((EnumTransformFunction)CUSTOM_INDEX, factor);
 
         if (maxValue.HasValue)
         {
             // The maximum can only be set through the non-public setMax, hence the reflection
             // call.
-            typeof(EvolvingNatFloat).GetMethod("setMax", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(adding, new object[] { maxValue });
+            typeof(EvolvingNatFloat).GetMethod("setMax", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(evolvingFloat, new object[] { maxValue });
         }
 
-        return adding;
+        return evolvingFloat;
     }
 
     private static void Register(Func<float, float, float, float> transform)
