@@ -112,15 +112,15 @@ namespace RealSmoke.Smoke.Simulation
             this.chunkReads = chunkReads ?? throw new ArgumentNullException(nameof(chunkReads));
             // The three caches use distinct phase offsets. Ticked together, they sweep different
             // cohorts on the same step rather than bunching work.
-            cache = new SmokeEnvironmentCache(SampleBlock, phaseOffset: 2);
+            cache = new SmokeEnvironmentCache(SampleBlock, phaseOffset: SmokeCachePhases.Environment);
             temperatures = new ResampledBlockCache<float>(
                 SampleTemperatureCell,
                 ClimateLifetimeSteps,
-                phaseOffset: 3);
+                phaseOffset: SmokeCachePhases.Temperature);
             windSpeeds = new ResampledBlockCache<(double X, double Z)>(
                 SampleWindCell,
                 ClimateLifetimeSteps,
-                phaseOffset: 4);
+                phaseOffset: SmokeCachePhases.Wind);
             rainfallSearch = new RainfallSearch(
                 IsRainfallPassable,
                 blockAccessor.GetRainMapHeightAt);

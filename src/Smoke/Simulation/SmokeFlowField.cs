@@ -64,7 +64,7 @@ namespace RealSmoke.Smoke.Simulation
 
             // The cell cache fills its cells through ReadCell, with ReadingLifetimeSteps as the
             // reading lifetime.
-            cells = new SmokeCellCache(ReadCell, ReadingLifetimeSteps, 0);
+            cells = new SmokeCellCache(ReadCell, ReadingLifetimeSteps, SmokeCachePhases.Cells);
             // The field layer reads cells only through cells.CellAt and watches cells.Changes, so
             // any box reported to the cell cache also reaches the fields derived from it.
             fields = new SmokeBlockFields(
@@ -72,7 +72,7 @@ namespace RealSmoke.Smoke.Simulation
                 cells.Changes,
                 EscapeHorizontalReach,
                 EscapeClimbGoal,
-                1);
+                SmokeCachePhases.Fields);
             // The delegate is created once here, so callers that pass FieldAtLookup around share
             // one instance instead of making a new method-group delegate each time.
             FieldAtLookup = fields.FieldAt;
