@@ -46,7 +46,7 @@ public sealed class SmokeBlockField
     public Cuboidf[] NearBoxes { get; }
 
     /// <summary>Whether any input of a later clearance query differs from air.</summary>
-    public bool NeedsClearance => OpenFaces != 63 || NearBoxes != null;
+    public bool NeedsClearance => OpenFaces != SmokeCellFaces.AllFaces || NearBoxes != null;
 
     internal SmokeFlow? RisingFlow { get; set; }
 
@@ -84,7 +84,7 @@ public sealed class SmokeBlockField
             return SmokePassageColumns.AllClear;
         }
 
-        passageColumnsByFace ??= new SmokePassageColumns[6];
+        passageColumnsByFace ??= new SmokePassageColumns[SmokeCellFaces.FaceCount];
         // Built lazily per face and cached for the life of this field.
         return passageColumnsByFace[face] ??= SmokePassageColumns.Build(face, NearBoxes, OpenFaces);
     }

@@ -212,7 +212,7 @@ public sealed class SmokeBlockFields
                 continue;
             }
 
-            (neighborBoxesByFace ??= new Cuboidf[6][])[face] = neighbor.CollisionBoxes;
+            (neighborBoxesByFace ??= new Cuboidf[SmokeCellFaces.FaceCount][])[face] = neighbor.CollisionBoxes;
             AddBoxesNearSharedFace(neighbor.CollisionBoxes, normal);
         }
 

@@ -36,7 +36,7 @@ public readonly struct SmokeCell(
     public int RegionsOnFace(int face) => Regions?.OnFace(face) ?? 1;
 
     /// <summary>Composition of a block holding no data (chunk not loaded).</summary>
-    public static readonly SmokeCell Unloaded = new(63, null, false);
+    public static readonly SmokeCell Unloaded = new(SmokeCellFaces.AllFaces, null, false);
 
     /// <summary>Loaded block rendered as voxels; solid only inside its boxes, sealing faces its boxes cover fully.</summary>
     /// <param name="voxelBoxes">Engine voxel snapshot to classify.</param>

@@ -597,9 +597,7 @@ public static class SmokeDisplacement
         Cuboidf containing = FindContainingBox(cell.CollisionBoxes, localX, localY, localZ);
         // A cell sealed on all six faces is always ejected into a neighbour, even where no box
         // contains the parcel.
-        bool sealed_ = cell.SealedFaces == (SmokeCellFaces.SealedBit(SmokeCellFaces.PositiveX) | SmokeCellFaces.SealedBit(SmokeCellFaces.NegativeX)
-            | SmokeCellFaces.SealedBit(SmokeCellFaces.PositiveY) | SmokeCellFaces.SealedBit(SmokeCellFaces.NegativeY)
-            | SmokeCellFaces.SealedBit(SmokeCellFaces.PositiveZ) | SmokeCellFaces.SealedBit(SmokeCellFaces.NegativeZ));
+        bool sealed_ = cell.SealedFaces == SmokeCellFaces.AllFaces;
         if (containing == null && !sealed_)
         {
             return;

@@ -156,7 +156,7 @@ namespace RealSmoke.Smoke.Simulation
             int sealed_ = 0;
             // Sides are visited in BlockFacing.ALLFACES order, so bit positions follow that face
             // order through SmokeCellFaces.SealedBit.
-            for (int side = 0; side < 6; side++)
+            for (int side = 0; side < SmokeCellFaces.FaceCount; side++)
             {
                 if (block.GetLiquidBarrierHeightOnSide(BlockFacing.ALLFACES[side], position)
                     >= SealingBarrierHeight)

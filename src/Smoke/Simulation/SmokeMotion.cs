@@ -140,7 +140,7 @@ namespace RealSmoke.Smoke.Simulation
 
             // Faces past the end of a short span are skipped, so fewer than six amounts push only
             // on the faces given.
-            for (int faceIndex = 0; faceIndex < 6 && faceIndex < neighborAmountsByFace.Length; faceIndex++)
+            for (int faceIndex = 0; faceIndex < SmokeCellFaces.FaceCount && faceIndex < neighborAmountsByFace.Length; faceIndex++)
             {
                 Vintagestory.API.MathTools.Vec3i offset = BlockFacing.ALLFACES[faceIndex].Normali;
                 // Open faces read the neighbor's amount. A closed vertical face pushes with this
