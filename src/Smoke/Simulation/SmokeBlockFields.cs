@@ -167,12 +167,12 @@ public sealed class SmokeBlockFields
     private SmokeFlow FlowOfRegion(SmokeBlockField field, int buoyancySign, int region)
     {
         // Only regions 0 to 7 have slots; any other region gets no flow.
-        if (region < 0 || region >= 8)
+        if (region < 0 || region >= SmokeVoxelRegions.MaximumRegions)
         {
             return SmokeFlow.None;
         }
 
-        field.FlowByRegion ??= new SmokeFlow?[2 * 8];
+        field.FlowByRegion ??= new SmokeFlow?[2 * SmokeVoxelRegions.MaximumRegions];
         // Even slots hold sinking flows and odd slots rising ones, e.g. region 3 rising lands in
         // slot 7.
         int slot = 2 * region + (buoyancySign > 0 ? 1 : 0);

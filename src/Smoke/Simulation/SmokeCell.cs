@@ -33,7 +33,7 @@ public readonly struct SmokeCell(
     public SmokeVoxelRegions Regions { get; } = regions;
 
     /// <summary>Region set of this cell on a face, or 1 for an unconfined cell.</summary>
-    public int RegionsOnFace(int face) => Regions?.OnFace(face) ?? 1;
+    public int RegionsOnFace(int face) => Regions?.OnFace(face) ?? SmokeVoxelRegions.UndividedRegions;
 
     /// <summary>Composition of a block holding no data (chunk not loaded).</summary>
     public static readonly SmokeCell Unloaded = new(SmokeCellFaces.AllFaces, null, false);
