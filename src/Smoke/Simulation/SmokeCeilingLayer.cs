@@ -34,7 +34,7 @@ public static class SmokeCeilingLayer
         }
 
         // An amount of 50 gives 0.4; amounts of about 109 or more hit the 0.875 cap.
-        return Math.Clamp(amountInCell * 0.00800000037997961, 0.125, DeepestRestingDepth);
+        return Math.Clamp(amountInCell * (double)SmokeParcelLimits.VolumePerAmount, 0.125, DeepestRestingDepth);
     }
 
     private static double ShareOfLayerBelow(float buoyancy)
