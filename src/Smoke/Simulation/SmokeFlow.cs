@@ -9,7 +9,7 @@ namespace RealSmoke.Smoke.Simulation;
 public readonly struct SmokeFlow
 {
     /// <summary>No flow: the parcel has no escape.</summary>
-    public static readonly SmokeFlow None = new(-1, 0, 0, 0);
+    public static readonly SmokeFlow None = new(SmokeEscapeSearch.NoFlow, 0, 0, 0);
 
     /// <summary>
     /// The components are taken as given. Only AlongFace and the search guarantee a unit vector.
