@@ -63,7 +63,7 @@ public static class SmokeCellFaces
             return 0;
         }
 
-        int sealed_ = 0;
+        int sealedFaces = 0;
         // One bool per voxel of a face, indexed bar * 16 + run; it is cleared for every face so no
         // coverage leaks from the previous one.
         Span<bool> coveredVoxels = stackalloc bool[VoxelsPerBlock * VoxelsPerBlock];
@@ -85,11 +85,11 @@ public static class SmokeCellFaces
             // empty box array seals nothing.
             if (!coveredVoxels.Contains(false))
             {
-                sealed_ |= SealedBit(face);
+                sealedFaces |= SealedBit(face);
             }
         }
 
-        return sealed_;
+        return sealedFaces;
     }
 
     // The vertical face smoke leaves through: up when it is lighter than the air

@@ -597,13 +597,13 @@ public static class SmokeDisplacement
         Cuboidf containing = FindContainingBox(cell.CollisionBoxes, localX, localY, localZ);
         // A cell sealed on all six faces is always ejected into a neighbour, even where no box
         // contains the parcel.
-        bool sealed_ = cell.SealedFaces == SmokeCellFaces.AllFaces;
-        if (containing == null && !sealed_)
+        bool sealedOnEveryFace = cell.SealedFaces == SmokeCellFaces.AllFaces;
+        if (containing == null && !sealedOnEveryFace)
         {
             return;
         }
 
-        if (!sealed_ && TryFindFreeExit(containing, cell.CollisionBoxes, localX, localY, localZ, field, out int exitFace))
+        if (!sealedOnEveryFace && TryFindFreeExit(containing, cell.CollisionBoxes, localX, localY, localZ, field, out int exitFace))
         {
             int exitAxis = AxisOf(exitFace);
             Select(exitAxis, ref x, ref y, ref z) =

@@ -153,7 +153,7 @@ namespace RealSmoke.Smoke.Simulation
 
         private static int SealedByLiquidBarrier(Block block, BlockPos position)
         {
-            int sealed_ = 0;
+            int sealedFaces = 0;
             // Sides are visited in BlockFacing.ALLFACES order, so bit positions follow that face
             // order through SmokeCellFaces.SealedBit.
             for (int side = 0; side < SmokeCellFaces.FaceCount; side++)
@@ -161,11 +161,11 @@ namespace RealSmoke.Smoke.Simulation
                 if (block.GetLiquidBarrierHeightOnSide(BlockFacing.ALLFACES[side], position)
                     >= SealingBarrierHeight)
                 {
-                    sealed_ |= SmokeCellFaces.SealedBit(side);
+                    sealedFaces |= SmokeCellFaces.SealedBit(side);
                 }
             }
 
-            return sealed_;
+            return sealedFaces;
         }
 
         /// <summary>
