@@ -103,9 +103,9 @@ public static class SmokeDisplacement
 
         // The velocity keeps what the walk moved plus what the detour held back.
         store.SetVelocity(denseIndex,
-            (x - enteredX + held.Item1) / deltaTime,
-            (y - enteredY + held.Item2) / deltaTime,
-            (z - enteredZ + held.Item3) / deltaTime);
+            (x - enteredX + held.X) / deltaTime,
+            (y - enteredY + held.Y) / deltaTime,
+            (z - enteredZ + held.Z) / deltaTime);
 
         // Clearance and settling in the same direction take the larger of the two; otherwise they add up.
         double releaseRateY = easeY * settleY > 0 ? Math.CopySign(Math.Max(Math.Abs(easeY), Math.Abs(settleY)), settleY) : easeY + settleY;
@@ -113,7 +113,7 @@ public static class SmokeDisplacement
         // Eases, settling and detour move the parcel without entering the velocity. This keeps
         // corrective nudges from building up momentum.
         TravelThroughOpenFaces(ref x, ref y, ref z,
-            easeX + detour.Item1, releaseRateY + detour.Item2, easeZ + detour.Item3, startField, fieldAt);
+            easeX + detour.X, releaseRateY + detour.Y, easeZ + detour.Z, startField, fieldAt);
 
         // This runs last, so no step can leave the parcel inside a box of its final cell.
         PushOutOfCollisionBoxes(ref x, ref y, ref z, startField, fieldAt);
@@ -541,8 +541,8 @@ public static class SmokeDisplacement
             double side = isPositive ? Select(axis, box.X1, box.Y1, box.Z1) : Select(axis, box.X2, box.Y2, box.Z2);
             // A side exactly at the parcel counts as ahead. A parcel resting on a box face is
             // stopped there, not passed through.
-            bool strictlyAhead = isPositive ? side >= position && side <= nearestSide : side <= position && side >= nearestSide;
-            if (!strictlyAhead)
+            bool isAhead = isPositive ? side >= position && side <= nearestSide : side <= position && side >= nearestSide;
+            if (!isAhead)
             {
                 continue;
             }
@@ -658,7 +658,7 @@ public static class SmokeDisplacement
         int cellZ,
         Func<int, int, int, SmokeBlockField> fieldAt)
     {
-        int axis = -1;
+        int neighborFace = -1;
         bool preferFree = true;
         double nearestFace = double.MaxValue;
 
@@ -676,24 +676,24 @@ public static class SmokeDisplacement
             bool hasBoxes = neighbor.CollisionBoxes != null;
             // A box-free neighbour is taken over any boxed one. Within the same kind, the nearer
             // face wins. preferFree becomes false once a box-free neighbour is chosen.
-            if (axis < 0 || preferFree && !hasBoxes || preferFree == hasBoxes && towardFreeFace < nearestFace)
+            if (neighborFace < 0 || preferFree && !hasBoxes || preferFree == hasBoxes && towardFreeFace < nearestFace)
             {
-                axis = face;
+                neighborFace = face;
                 preferFree = hasBoxes;
                 nearestFace = towardFreeFace;
             }
         }
 
-        if (axis < 0)
+        if (neighborFace < 0)
         {
             return;
         }
 
-        int firstAxis = AxisOf(axis);
-        int entryBoundary = FaceSign(axis) > 0 ? 1 : 0;
+        int crossedAxis = AxisOf(neighborFace);
+        int entryBoundary = FaceSign(neighborFace) > 0 ? 1 : 0;
         // Only the axis crossed is changed. The parcel lands just inside the neighbour by the wall
         // margin.
-        Select(firstAxis, ref x, ref y, ref z) = Select(firstAxis, cellX, cellY, cellZ) + entryBoundary + FaceSign(axis) * WallMargin;
+        Select(crossedAxis, ref x, ref y, ref z) = Select(crossedAxis, cellX, cellY, cellZ) + entryBoundary + FaceSign(neighborFace) * WallMargin;
     }
 
     private static Cuboidf FindContainingBox(Cuboidf[] boxes, double localX, double localY, double localZ)
