@@ -100,9 +100,9 @@ public sealed class SmokeEscapeSearch
         {
             int state = queuedStates[head++];
             int region = RegionOf(state);
-            DecodeCell(CellOf(state), out int offsetX, out int climbedToLimit, out int offsetZ);
+            DecodeCell(CellOf(state), out int offsetX, out int climbed, out int offsetZ);
             int worldX = startX + offsetX;
-            int worldY = startY + climbedToLimit * buoyancySign;
+            int worldY = startY + climbed * buoyancySign;
             int worldZ = startZ + offsetZ;
             int firstFace = firstFaceByState[state];
 
@@ -113,12 +113,12 @@ public sealed class SmokeEscapeSearch
                 int flowFace = firstFace == NoFlow ? buoyantFace : firstFace;
                 // The goal is reached on the step that leaves the last cell below it, so the
                 // goal-height cell itself is never queued.
-                if (climbedToLimit + 1 == climbGoal)
+                if (climbed + 1 == climbGoal)
                 {
-                    return FlowAlongPath(state, offsetX, climbedToLimit + 1, offsetZ, flowFace, startX, startY, startZ, buoyancySign, startRegion);
+                    return FlowAlongPath(state, offsetX, climbed + 1, offsetZ, flowFace, startX, startY, startZ, buoyancySign, startRegion);
                 }
 
-                QueueEntered(offsetX, climbedToLimit + 1, offsetZ, worldX, worldY + buoyancySign, worldZ, SmokeCellFaces.Opposite(buoyantFace), flowFace, state, ref tail);
+                QueueEntered(offsetX, climbed + 1, offsetZ, worldX, worldY + buoyancySign, worldZ, SmokeCellFaces.Opposite(buoyantFace), flowFace, state, ref tail);
             }
 
             foreach (int face in HorizontalFaces)
@@ -131,7 +131,7 @@ public sealed class SmokeEscapeSearch
                     continue;
                 }
 
-                QueueEntered(neighborX, climbedToLimit, neighborZ, worldX + normal.X, worldY, worldZ + normal.Z, SmokeCellFaces.Opposite(face), firstFace == NoFlow ? face : firstFace, state, ref tail);
+                QueueEntered(neighborX, climbed, neighborZ, worldX + normal.X, worldY, worldZ + normal.Z, SmokeCellFaces.Opposite(face), firstFace == NoFlow ? face : firstFace, state, ref tail);
             }
         }
 
@@ -175,10 +175,10 @@ public sealed class SmokeEscapeSearch
         int cell = EncodeCell(offsetX, climbed, offsetZ);
         // The regions touching the entry face of the new cell become separate states. Each one
         // inherits the path's first face.
-        int region = regionsOnFace.Invoke(worldX, worldY, worldZ, entryFace);
+        int regions = regionsOnFace(worldX, worldY, worldZ, entryFace);
         for (int entered = 0; entered < RegionsPerCell; entered++)
         {
-            if ((region & (1 << entered)) != 0)
+            if ((regions & (1 << entered)) != 0)
             {
                 TryQueue(EncodeState(cell, entered), firstFace, parent, ref queueTail);
             }
@@ -212,7 +212,7 @@ public sealed class SmokeEscapeSearch
             DecodeCell(CellOf(lookedState), out lookedX, out lookedClimbed, out lookedZ);
         }
 
-        (int, int, int, int) start = (startX, startY, startZ, startRegion);
+        (int X, int Y, int Z, int Region) start = (startX, startY, startZ, startRegion);
         double directionX = OpenComponent(lookedX, start, SmokeCellFaces.PositiveX, SmokeCellFaces.NegativeX);
         // A vertical component is only added where the first step was along the buoyancy. Any
         // direction component the start cell cannot leave through is zeroed.
@@ -227,8 +227,8 @@ public sealed class SmokeEscapeSearch
             : SmokeFlow.AlongFace(firstFace);
     }
 
-    private double OpenComponent(int offset, (int, int, int, int) start, int positiveFace, int negativeFace) =>
-        offset != 0 && CanLeave(start.Item1, start.Item2, start.Item3, offset > 0 ? positiveFace : negativeFace, start.Item4) ? offset : 0;
+    private double OpenComponent(int offset, (int X, int Y, int Z, int Region) start, int positiveFace, int negativeFace) =>
+        offset != 0 && CanLeave(start.X, start.Y, start.Z, offset > 0 ? positiveFace : negativeFace, start.Region) ? offset : 0;
 
     private void TryQueue(int state, int firstFace, int parent, ref int queueTail)
     {
