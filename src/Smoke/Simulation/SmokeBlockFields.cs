@@ -153,7 +153,7 @@ public sealed class SmokeBlockFields
         if (field.Cell.Regions != null)
         {
             // Confined cells keep a flow per region instead of the two unconfined slots.
-            return FlowOfRegion(field, System.Math.Sign(buoyancySign), region);
+            return FlowOfRegion(field, Math.Sign(buoyancySign), region);
         }
 
         if (buoyancySign > 0)

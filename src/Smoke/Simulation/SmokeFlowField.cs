@@ -96,7 +96,7 @@ namespace RealSmoke.Smoke.Simulation
         /// <summary>Shared read-only view of this step's field reads.</summary>
         public Func<int, int, int, SmokeBlockField> FieldAtLookup { get; }
 
-        public void AddUpkeepPasses(System.Collections.Generic.List<Action> passes)
+        public void AddUpkeepPasses(List<Action> passes)
         {
             // Cells begin their step before fields, so a caller that runs the list in order lets
             // fields see the cell cache's new step.

@@ -142,7 +142,7 @@ namespace RealSmoke.Smoke.Simulation
             // on the faces given.
             for (int faceIndex = 0; faceIndex < SmokeCellFaces.FaceCount && faceIndex < neighborAmountsByFace.Length; faceIndex++)
             {
-                Vintagestory.API.MathTools.Vec3i offset = BlockFacing.ALLFACES[faceIndex].Normali;
+                Vec3i offset = BlockFacing.ALLFACES[faceIndex].Normali;
                 // Open faces read the neighbor's amount. A closed vertical face pushes with this
                 // cell's own excess and a closed horizontal face with its whole own amount, so two
                 // closed opposite faces with equal values cancel.
