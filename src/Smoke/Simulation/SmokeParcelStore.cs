@@ -321,7 +321,7 @@ public sealed class SmokeParcelStore
         // then overwrites the AnchoredAtStep taken from state with the long.MinValue not-anchored
         // marker.
         WriteDense(denseIndex, state);
-        Anchor(denseIndex, long.MinValue);
+        Anchor(denseIndex, SmokeParcelStagnation.Unanchored);
         Pin(denseIndex);
         // The handle pairs the slot with its current generation, which stays unchanged until this
         // parcel is removed.
@@ -504,11 +504,11 @@ public sealed class SmokeParcelStore
     internal void UpdateAnchor(int denseIndex, long currentStep)
     {
         CheckDenseIndex(denseIndex);
-        bool rocky = SmokeParcelStagnation.HasLeftAnchor(
+        bool hasLeftAnchor = SmokeParcelStagnation.HasLeftAnchor(
             positionsX[denseIndex] - anchorsX[denseIndex],
             positionsY[denseIndex] - anchorsY[denseIndex],
             positionsZ[denseIndex] - anchorsZ[denseIndex]);
-        if (anchoredAtSteps[denseIndex] == long.MinValue || rocky)
+        if (anchoredAtSteps[denseIndex] == SmokeParcelStagnation.Unanchored || hasLeftAnchor)
         {
             Anchor(denseIndex, currentStep);
         }
