@@ -159,16 +159,16 @@ public sealed partial class SmokeVoxelRegions
         {
             Vec3i direction = BlockFacing.ALLFACES[face].Normali;
             // Positive-facing sides sit on the last voxel layer, negative-facing sides on layer 0.
-            int fixed_ = direction.X + direction.Y + direction.Z > 0
+            int faceLayer = direction.X + direction.Y + direction.Z > 0
                 ? LastVoxel : 0;
             for (int b = 0; b < VoxelsPerBlock; b++)
             for (int a = 0; a < VoxelsPerBlock; a++)
             {
-                int x = direction.X != 0 ? fixed_ : b;
+                int x = direction.X != 0 ? faceLayer : b;
                 // The two loop counters span the face plane; the fixed coordinate is the one along
                 // the normal.
-                int y = direction.Y != 0 ? fixed_ : direction.X != 0 ? b : a;
-                int z = direction.Z != 0 ? fixed_ : a;
+                int y = direction.Y != 0 ? faceLayer : direction.X != 0 ? b : a;
+                int z = direction.Z != 0 ? faceLayer : a;
                 byte region = regionByVoxel[VoxelIndex(x, y, z)];
                 if (region != OutsideAnyRegion) regionsByFace[face] |= 1 << region;
             }
