@@ -152,15 +152,15 @@ public static class SmokeParcelStep
         store.Amounts[denseIndex] = remainingAmount;
         store.Energies[denseIndex] = remainingEnergy;
         store.GetPosition(denseIndex, out var x, out var y, out var z);
-        store.GetVelocity(denseIndex, out var fromOriginX, out var fromOriginY, out var fromOriginZ);
+        store.GetVelocity(denseIndex, out var parentVelocityX, out var parentVelocityY, out var parentVelocityZ);
         // A uniform angle in [0, 2π) shifts the child's horizontal velocity by 0.1 from the
         // parent's. Vertical velocity is copied, and the child starts at the parent's exact
         // position.
         var angle = nextRandom() * 2d * Math.PI;
-        var velocityX = fromOriginX - Math.Cos(angle) * SpreadSeparationSpeed;
-        var velocityZ = fromOriginZ - Math.Sin(angle) * SpreadSeparationSpeed;
+        var velocityX = parentVelocityX - Math.Cos(angle) * SpreadSeparationSpeed;
+        var velocityZ = parentVelocityZ - Math.Sin(angle) * SpreadSeparationSpeed;
         var destination = new FastVec3d(x, y, z);
-        var destinationVelocity = new FastVec3d(velocityX, fromOriginY, velocityZ);
+        var destinationVelocity = new FastVec3d(velocityX, parentVelocityY, velocityZ);
         // Built from the parent's record as read after the reduction; amount and energy are
         // replaced with the moved share, and collision is cleared.
         var created = store.ReadDense(denseIndex, destination, destinationVelocity, destination) with
