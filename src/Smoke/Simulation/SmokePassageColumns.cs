@@ -515,13 +515,13 @@ public sealed class SmokePassageColumns
 
         // Collects the bits of every side this cell lies past; a corner lies past two sides and
         // counts as closed if either of them is.
-        int pastButNotClosed =
+        int pastSides =
             (pastLowU ? PastLowU : 0) | (pastHighU ? PastHighU : 0) |
             (pastLowV ? PastLowV : 0) | (pastHighV ? PastHighV : 0);
 
         // A closed side reads 0, like a blocked column; an open side reads far away, so it never
         // narrows the margin.
-        return (pastButNotClosed & closedPlaneSides) == 0
+        return (pastSides & closedPlaneSides) == 0
             ? FarFromEveryObstruction
             : 0;
     }
