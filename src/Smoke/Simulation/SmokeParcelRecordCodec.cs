@@ -86,18 +86,18 @@ public static class SmokeParcelRecordCodec
     /// </summary>
     public static SmokeParcelReplica Read(ReadOnlySpan<byte> record)
     {
-        int o = 0;
-        var handle = new SmokeParcelHandle(ReadUInt32(record, ref o), ReadUInt32(record, ref o));
-        int fixedX = ReadInt32(record, ref o), fixedY = ReadInt32(record, ref o), fixedZ = ReadInt32(record, ref o);
-        float velocityX = ReadHalf(record, ref o), velocityY = ReadHalf(record, ref o), velocityZ = ReadHalf(record, ref o);
-        float amount = ReadHalf(record, ref o), temperature = ReadHalf(record, ref o), environment = ReadHalf(record, ref o);
-        float carbon = FromShareByte(record[o++]), moisture = FromShareByte(record[o++]), unburnt = FromShareByte(record[o++]);
+        int offset = 0;
+        var handle = new SmokeParcelHandle(ReadUInt32(record, ref offset), ReadUInt32(record, ref offset));
+        int fixedX = ReadInt32(record, ref offset), fixedY = ReadInt32(record, ref offset), fixedZ = ReadInt32(record, ref offset);
+        float velocityX = ReadHalf(record, ref offset), velocityY = ReadHalf(record, ref offset), velocityZ = ReadHalf(record, ref offset);
+        float amount = ReadHalf(record, ref offset), temperature = ReadHalf(record, ref offset), environment = ReadHalf(record, ref offset);
+        float carbon = FromShareByte(record[offset++]), moisture = FromShareByte(record[offset++]), unburnt = FromShareByte(record[offset++]);
         // Recomputed from the decoded Y, which matches the writer because both use the same
         // fixed-point value.
         int reference = PlumeReferenceHeight(fixedY);
-        float sourceHeight = reference + ReadInt16(record, ref o) / SourceHeightStepsPerBlock;
-        int highest = reference + ReadInt16(record, ref o);
-        byte flags = record[o];
+        float sourceHeight = reference + ReadInt16(record, ref offset) / SourceHeightStepsPerBlock;
+        int highest = reference + ReadInt16(record, ref offset);
+        byte flags = record[offset];
 
         return new SmokeParcelReplica(
             FromFixedPoint(fixedX), FromFixedPoint(fixedY), FromFixedPoint(fixedZ),
