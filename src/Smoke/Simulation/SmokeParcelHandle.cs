@@ -18,7 +18,7 @@ public readonly struct SmokeParcelHandle : IEquatable<SmokeParcelHandle>
     /// <summary>
     /// Uses the maximum slot id with generation 0.
     /// </summary>
-    public static readonly SmokeParcelHandle Invalid = new(uint.MaxValue, 0);
+    public static readonly SmokeParcelHandle Invalid = new(InvalidSlotId, 0);
     private const uint InvalidSlotId = uint.MaxValue;
 
     /// <summary>Gets the pooled slot identity named by this value.</summary>
