@@ -376,7 +376,7 @@ namespace RealSmoke.Smoke.Simulation
             if (SmokeParcelInteraction.ShouldMerge(
                 firstState,
                 secondState,
-                64f,
+                SmokeParcelLimits.MaximumAmount,
                 isPairObstructed,
                 isParcelTrapped))
             {

@@ -307,8 +307,8 @@ public static class SmokeParcelOperations
     {
         // The stored amount is clamped and keeps its fraction; only whole units fit into the room
         // left, so a target of 50.7 has room for 13.
-        var targetAmount = Math.Clamp(target.Amount, 0f, 64f);
-        var remainingCapacity = (int)(64f - targetAmount);
+        var targetAmount = Math.Clamp(target.Amount, 0f, SmokeParcelLimits.MaximumAmount);
+        var remainingCapacity = (int)(SmokeParcelLimits.MaximumAmount - targetAmount);
         // A target at 50.7 offered 20 accepts 13 and reports 7 as remaining; a negative offer
         // accepts nothing.
         var transferredAmount = Math.Min(Math.Max(offeredAmount, 0), remainingCapacity);
@@ -341,7 +341,7 @@ public static class SmokeParcelOperations
             && target.Amount > 0f
             && incoming.Amount > 0f
             && float.IsFinite(totalAmount)
-            && totalAmount <= 64f
+            && totalAmount <= SmokeParcelLimits.MaximumAmount
             && float.IsFinite(target.Energy)
             && float.IsFinite(incoming.Energy)
             && IsFinite(target.Position)

@@ -66,7 +66,7 @@ public static class SmokeParcelRecordCodec
         WriteHalf(record, ref offset, source.VelocityY);
         WriteHalf(record, ref offset, source.VelocityZ);
         // Amount is clamped to 0..64 before conversion to half precision.
-        WriteHalf(record, ref offset, Math.Clamp(ZeroIfNaN(source.Amount), 0, 64));
+        WriteHalf(record, ref offset, Math.Clamp(ZeroIfNaN(source.Amount), 0, SmokeParcelLimits.MaximumAmount));
         WriteHalf(record, ref offset, SmokeThermodynamics.Temperature(
             source.Amount, source.Energy, environment));
         WriteHalf(record, ref offset, environment);

@@ -40,7 +40,7 @@ public static class SmokeParcelSpread
 
         // Example: random 0.5, settled 3 s and amount 64 give 1.5, which splits; amount 20 gives
         // about 0.47, which does not. The score rises with settle time.
-        var probability = Math.Clamp(randomValue, 0d, 1d) * timeSinceSpread * amount / 64d;
+        var probability = Math.Clamp(randomValue, 0d, 1d) * timeSinceSpread * amount / SmokeParcelLimits.MaximumAmount;
         if (probability <= SpreadThreshold)
         {
             return false;
