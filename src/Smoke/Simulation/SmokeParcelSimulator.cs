@@ -48,14 +48,14 @@ public sealed class SmokeParcelSimulator : IDisposable
         // SliceOfPass assigns each pass to one of five slices from its index and the pass count.
         // Within a slice, passes keep list order, so chunkReads.BeginStep runs first within its
         // own slice.
-        upkeepPassesBySlice = new List<Action>[5];
+        upkeepPassesBySlice = new List<Action>[SmokeStepSlices.SliceCount];
         for (var slice = 0; slice < upkeepPassesBySlice.Length; slice++)
         {
             upkeepPassesBySlice[slice] = [];
         }
         for (var i = 0; i < upkeepPasses.Count; i++)
         {
-            upkeepPassesBySlice[SmokeCacheUpkeepSlices.SliceOfPass(upkeepPasses.Count, i, 5)].Add(upkeepPasses[i]);
+            upkeepPassesBySlice[SmokeCacheUpkeepSlices.SliceOfPass(upkeepPasses.Count, i, SmokeStepSlices.SliceCount)].Add(upkeepPasses[i]);
         }
     }
 
@@ -116,7 +116,7 @@ public sealed class SmokeParcelSimulator : IDisposable
             store.WindShelteredSteps[denseIndex],
             store.StepsSincePinned[denseIndex],
             moved,
-            0.1f);
+            SmokeController.StepSeconds);
         // Lifecycle timers, cooling and carbon loss run on the post-move record every step,
         // whether slow work is due or not.
         SmokeParcelStep.Complete(store, denseIndex, deltaTime);
@@ -168,7 +168,7 @@ public sealed class SmokeParcelSimulator : IDisposable
     {
         // With 0.1 as the step duration, 50 steps since the anchor reach the five-second
         // stagnation period and count as trapped without consulting the flow field.
-        if (SmokeParcelStagnation.IsStagnant(state.AnchoredAtStep, physicsStepIndex, 0.1f))
+        if (SmokeParcelStagnation.IsStagnant(state.AnchoredAtStep, physicsStepIndex, SmokeController.StepSeconds))
         {
             return true;
         }
@@ -231,8 +231,8 @@ public sealed class SmokeParcelSimulator : IDisposable
         store.SemiporousStates[denseIndex] = field.Cell.IsSemiporous;
         store.GetVelocity(denseIndex, out var vx, out var vy, out var vz);
         // Neighbor amounts are indexed in BlockFacing.ALLFACES order, one per face.
-        Span<float> neighborAmounts = stackalloc float[6];
-        for (var face = 0; face < 6; face++)
+        Span<float> neighborAmounts = stackalloc float[BlockFacing.NumberOfFaces];
+        for (var face = 0; face < BlockFacing.NumberOfFaces; face++)
         {
             var n = BlockFacing.ALLFACES[face].Normali;
             neighborAmounts[face] = spatialIndex.AmountInCell(cellX + n.X, cellY + n.Y, cellZ + n.Z);
