@@ -33,13 +33,13 @@ namespace RealSmoke
 
         /// <summary>
         /// Cold burn: three-quarters of the fuel energy left for smoke is unburnt gas
-        /// (full burn is ~2x the fuel's charcoal as CO — STEADYSTATE.md section 7).
+        /// (full burn is ~2x the fuel's charcoal as CO).
         /// </summary>
         private const float UnburntShareOfRemainingFuel = 0.75f;
 
         /// <summary>
         /// Emitters at or below this production emit in bursts rather than holding to
-        /// whole numbers ("catch up to fractional production", PLAN.md G2).
+        /// whole numbers ("catch up to fractional production").
         /// </summary>
         private const int SmallEmitterMaximumProduction = 2;
 
@@ -51,14 +51,14 @@ namespace RealSmoke
 
         /// <summary>
         /// Two ticks' production is left for the next tick, so each tick's vent meets
-        /// a minimum of 3 instead of a 1-3 coin flip (PLAN.md G5).
+        /// a minimum of 3 instead of a 1-3 coin flip.
         /// </summary>
         private const int ReleaseAfterProductionTicks = 2;
 
         /// <summary>
         /// A multivent holds back until this many ticks of its production are stored, so
         /// the vent it opens sends a real burst instead of scattering a trickle down
-        /// every shaft (PLAN.md game test #20).
+        /// every shaft.
         /// </summary>
         private const int MultiVentHoldBackProductionTicks = 6;
 
@@ -125,7 +125,7 @@ namespace RealSmoke
         /// Converts the emitter's fuel burn into a smoke mixture. Colder smoke keeps
         /// more water and carbon; hotter smoke keeps less of both and includes incomplete
         /// combustion. This boundary knows fuel and smoke, so it stays outside the
-        /// simulation's smoke-agnostic API (STEADYSTATE.md section 7, game test #14).
+        /// simulation's smoke-agnostic API.
         /// </summary>
         public static float CalculateUnburntContent(float carbonContent, float moistureContent)
         {
@@ -198,7 +198,7 @@ namespace RealSmoke
         /// <summary>
         /// Production for a small emitter's tick: one parcel worth, except that a flip
         /// that would leave less than a minimum vent holds two instead — the chance to
-        /// build up without pausing (PLAN.md G2 incl. game test #5).
+        /// build up without pausing.
         /// </summary>
         public static int SmallEmitterProduction(int storedSmoke, Func<float> nextRandom)
         {
@@ -214,8 +214,8 @@ namespace RealSmoke
         /// <summary>
         /// Whether a whole minimum vent has built up and the smoke may be released.
         /// The bar scales with production, so a bigger emitter releases a larger burst
-        /// rather than vent after vent that stay pinned at the minimum — the PLAN.md G3
-        /// starvation, where the controller could not grow the last bits it stored.
+        /// rather than vent after vent that stay pinned at the minimum — the
+        /// starvation where the controller could not grow the last bits it stored.
         /// </summary>
         public static bool HasEnoughToRelease(int storedSmoke, int smokeProduction)
         {
@@ -279,8 +279,7 @@ namespace RealSmoke
         }
 
         /// <summary>
-        /// Whether a multivent should keep building instead of spilling into its shafts
-        /// (PLAN.md game test #20).
+        /// Whether a multivent should keep building instead of spilling into its shafts.
         /// </summary>
         public static bool MultiVentMayHoldBack(int storedSmoke, int smokeProduction)
         {
@@ -300,9 +299,8 @@ namespace RealSmoke
         /// The backlog budget is the ticks of production equal to what a single-vent
         /// emitter may store before blocking. A multivent's scatter shafts are all at
         /// the same spot, so each needing nearly the same mixture, they absorb more
-        /// parcels at once than one vent does — which is why it gets a longer budget
-        /// (PLAN.md game test #20). The floor keeps a tiny emitter's priming window
-        /// from looking like stopped output.
+        /// parcels at once than one vent does — which is why it gets a longer budget.
+        /// The floor keeps a tiny emitter's priming window from looking like stopped output.
         /// </summary>
         public static bool ShouldExtinguish(int storedSmoke, int smokeProduction, bool isMultiVent)
         {
@@ -321,7 +319,7 @@ namespace RealSmoke
         /// parcels and sending at least a minimum vent per parcel.
         /// <paramref name="releasableSmoke"/> conserves particle amount: every unit
         /// given is either transferred into an existing parcel or released into a new
-        /// one, never both (PLAN.md game test #3).
+        /// one, never both.
         /// </summary>
         public static bool TryMultiVentSmoke(
             IBlockAccessor blockAccessor,
@@ -357,7 +355,7 @@ namespace RealSmoke
         /// can absorb the configured amount. Preserve <paramref name="releasableSmoke"/>
         /// on failure so the caller can retry another column or out-vent elsewhere.
         /// Full columns are skipped before allocation work because they are common near
-        /// hot clusters (PLAN.md game test #2).
+        /// hot clusters.
         /// </summary>
         public static bool TryVentSmoke(
             IBlockAccessor blockAccessor,
@@ -389,7 +387,7 @@ namespace RealSmoke
 
         /// <summary>
         /// The position the gas pump behind a chimney would output into, for smoke
-        /// venting at <paramref name="targetPosition"/> (PLAN.md game test #15). Walks
+        /// venting at <paramref name="targetPosition"/>. Walks
         /// up the block column: the pump raises its own output by moving the smoke a
         /// block higher, so the venting block must be smoke permeable — a solid top or
         /// an unloaded chunk means nothing vents. Returns null when there is no pump.
@@ -437,7 +435,7 @@ namespace RealSmoke
 
         /// <summary>
         /// The half of the target block on the emitter's side, used as the region
-        /// in which smoke already at the vent is measured (PLAN.md game test #15).
+        /// in which smoke already at the vent is measured.
         /// </summary>
         public static SmokeQueryBox EmitterSideHalf(
             BlockPos sourcePosition,
@@ -527,7 +525,7 @@ namespace RealSmoke
 
         /// <summary>
         /// Vents a point that is not a block centre — a chimney's own top — through
-        /// the world queries the simulation provides (PLAN.md game test #26). The
+        /// the world queries the simulation provides. The
         /// source block is attached, so it is normally never a queryable target:
         /// without this, under pressure each parcel scatters 0.45 in every direction
         /// and often lands in the chimney, overflowing it sideways. The query region
@@ -554,8 +552,8 @@ namespace RealSmoke
             // The block the point lies in is already full of smoke — the chimney body
             // itself. AABB queries do not widen the parcel geometry, so nothing in
             // front of the point would ever match and every parcel would be displaced
-            // sideways instead (game test #27). Against the point, more matter is more
-            // matter, whatever it is made of (PLAN.md game tests #5/#23).
+            // sideways instead. Against the point, more matter is more
+            // matter, whatever it is made of.
             BlockPos pointBlock = ScratchPointBlock.Set(point);
             // An unloaded or fully solid cell at the point refuses the vent and leaves the amount
             // unchanged.
@@ -584,7 +582,7 @@ namespace RealSmoke
         /// <summary>
         /// Vents a chimney's own smoke from a point that moves while the chimney does,
         /// taking the column's motion as the release velocity so the parcel rides the
-        /// model instead of being torn away from it (PLAN.md game test #25).
+        /// model instead of being torn away from it.
         /// </summary>
         public static bool TryVentFromMovingSource(
             IBlockAccessor blockAccessor,
@@ -596,8 +594,7 @@ namespace RealSmoke
             ref int releasableSmoke)
         {
             // The model's own top collides with the model the parcel is rendered on,
-            // so the parcel sinks to the model and reads as smoke inside it
-            // (PLAN.md game test #26).
+            // so the parcel sinks to the model and reads as smoke inside it.
             modelTop.Y += VentClearanceAboveSolid;
             // The mixture is derived from the temperature, so a caller of this overload passes no
             // content.
