@@ -23,6 +23,6 @@ public static class BlockBunchOCandles_Patch
     /// </summary>
     public static void Postfix(BlockBunchOCandles __instance, IAsyncParticleManager manager, BlockPos pos, float windAffectednessAtPos, float secondsTicking)
     {
-        ((CollectibleObject)__instance).GetBehavior<BlockBehaviorSmokeWisps>()?.OnAsyncClientParticleTick(manager, pos, windAffectednessAtPos, secondsTicking);
+        __instance.GetBehavior<BlockBehaviorSmokeWisps>()?.OnAsyncClientParticleTick(manager, pos, windAffectednessAtPos, secondsTicking);
     }
 }
