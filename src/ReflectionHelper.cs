@@ -68,7 +68,7 @@ public static class ReflectionHelper
             return null;
         }
         // Not cached; gives null when no instance method has exactly these parameter types.
-        return target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
+        return target.GetType().GetMethod(name, MemberFlags,
             null, parameterTypes, null);
     }
 
