@@ -160,7 +160,7 @@ public class ModSystem : Vintagestory.API.Common.ModSystem
             EnumRenderStage.Opaque,
             "realsmoke-parcel-debug");
         // The spawner ticks every 10 ms, independently of the one-second preference poll below.
-        api.Event.RegisterGameTickListener(particleSpawner.OnTick, 10);
+        api.Event.RegisterGameTickListener(particleSpawner.OnTick, SmokeParcelParticleSpawner.SliceMilliseconds);
         api.Event.RegisterGameTickListener(_ =>
             {
                 ClientConfigManager.PollClientConfig(api);
@@ -194,7 +194,7 @@ public class ModSystem : Vintagestory.API.Common.ModSystem
                 smokeController.AdvanceServerSlice,
                 replicationService.OnReplicationSliceTick,
                 EmitterTickSchedule.Advance);
-        }, 20);
+        }, SmokeServerSchedule.SliceMilliseconds);
 
         // Both spawned and loaded entities are checked, so entities restored from saved chunks get
         // the carried-smoke behavior as well as new ones.
