@@ -33,7 +33,7 @@ public sealed class SmokeParcelReplicationService {
 	private readonly List<SmokeParcelHandle> parcels = new List<SmokeParcelHandle>();
 	private readonly List<SmokeParcelState> debugStates = new List<SmokeParcelState>();
 	private readonly SmokeParcelNearestSelector nearestSelector = new SmokeParcelNearestSelector();
-	private readonly SmokeParcelPacketWriter packetWriter = new SmokeParcelPacketWriter(32768);
+	private readonly SmokeParcelPacketWriter packetWriter = new SmokeParcelPacketWriter(SmokeParcelPacketWriter.DefaultPartRecordByteBudget);
 	private readonly SmokeParcelReplicationBatch packetType = new SmokeParcelReplicationBatch();
 	private readonly IServerNetworkChannel channel;
 	/// <summary>
@@ -129,10 +129,10 @@ public sealed class SmokeParcelReplicationService {
 				? session.InterestCount
 				: int.MaxValue);
 		}
-		int byteBudget = SmokeParcelBandwidthBudget.RecordsPerInterval(
-			RealSmokeConfig.Instance.MaxBandwidthMegabitsPerSecond, IntervalSeconds, 40);
+		int recordBudget = SmokeParcelBandwidthBudget.RecordsPerInterval(
+			RealSmokeConfig.Instance.MaxBandwidthMegabitsPerSecond, IntervalSeconds, SmokeParcelRecordCodec.RecordLength);
 		// One cap for the whole interval, applied to every player prepared in it.
-		return SmokeParcelBandwidthBudget.FairShareCap(interestCounts, byteBudget);
+		return SmokeParcelBandwidthBudget.FairShareCap(interestCounts, recordBudget);
 	}
 
 	private void SendDebug(IServerPlayer player, int radius) {
