@@ -355,7 +355,7 @@ namespace RealSmoke
             // Read before the target is built. This fills the vent-height cache, so the
             // VentAboveHeight read below cannot run HeightAboveCover and move _ventTarget while it
             // is being set.
-            double sourceSolidTop = VentAboveSolidTop;
+            double ventAboveSolidTop = VentAboveSolidTop;
             BlockPos target = _ventTarget.Set(Pos).Up(VentAboveHeight);
 
             // Multi-vent emitters send a third per call; for example, 64 releasable gives shares
@@ -367,7 +367,7 @@ namespace RealSmoke
                             _smokeController,
                             _sapi.World.Rand,
                             Pos,
-                            sourceSolidTop,
+                            ventAboveSolidTop,
                             _emitFrom,
                             target,
                             smokeTemp,
@@ -377,7 +377,7 @@ namespace RealSmoke
             }
             else
             {
-                SmokeUtils.TryVentSmoke(_ba, _smokeController, _sapi.World.Rand, Pos, sourceSolidTop, _emitFrom,
+                SmokeUtils.TryVentSmoke(_ba, _smokeController, _sapi.World.Rand, Pos, ventAboveSolidTop, _emitFrom,
                                         target, smokeTemp, _content, ref releasable);
             }
 
