@@ -19,17 +19,17 @@ namespace RealSmoke;
 /// code and reused afterward.
 /// </summary>
 public static class ConfigCache<TCompiledConfig> where TCompiledConfig : class {
-    private static readonly Dictionary<string, TCompiledConfig> compiledByBlockCode =
+    private static readonly Dictionary<string, TCompiledConfig> compiledByCode =
         new();
 
     public static TCompiledConfig GetOrCreate(
         string configKey,
         Func<TCompiledConfig> compile) {
-        if (!compiledByBlockCode.TryGetValue(configKey, out var compiled)) {
+        if (!compiledByCode.TryGetValue(configKey, out var compiled)) {
             // No locking: two callers that miss at the same time can both compile, and the later
             // result overwrites the earlier one.
             compiled = compile();
-            compiledByBlockCode[configKey] = compiled;
+            compiledByCode[configKey] = compiled;
         }
         return compiled;
     }
