@@ -274,7 +274,7 @@ public class SphereParticle : ParticleBase
         else
         {
             // Free spheres go through the base particle collision update.
-            updatePositionWithCollision(dt, api, physicsSim, 0.02f);
+            updatePositionWithCollision(dt, api, physicsSim, SphereParticleMotion.CollisionSize);
         }
         // Roll by the distance actually travelled after collision.
         motion.Set(
@@ -292,7 +292,7 @@ public class SphereParticle : ParticleBase
         // The counter reaching 3 triggers SlowTick, which resets it to 0; a sphere starting at 1
         // slow-ticks on its second tick.
         tickCount++;
-        if (tickCount > 2) SlowTick(physicsSim);
+        if (tickCount > SlowTickInterval) SlowTick(physicsSim);
     }
 
     private void MoveWithParcelCollision(ParticlePhysics physicsSim, float dt)
@@ -302,7 +302,7 @@ public class SphereParticle : ParticleBase
         var intendedZ = motion.Z;
         // UpdateMotion clips motion against blocks in place and returns collision flags, which is
         // why the intended components are saved first.
-        flags = physicsSim.UpdateMotion(Position, motion, 0.02f);
+        flags = physicsSim.UpdateMotion(Position, motion, SphereParticleMotion.CollisionSize);
         Position.X += motion.X * CollisionTravelShare;
         Position.Y += motion.Y * CollisionTravelShare;
         Position.Z += motion.Z * CollisionTravelShare;
