@@ -97,7 +97,8 @@ public struct SphereParticleFollowing
         sourceHandle = spawn.SourceHandle;
         // The modulo is made non-negative so a negative ordinal still lands in 0-3, e.g. -5 gives
         // (-1 + 4) % 4 = 3.
-        updateGroup = (int)((spawnOrdinal % 4 + 4) % 4);
+        updateGroup = (int)((spawnOrdinal % SphereParticleFollowStep.UpdateGroupCount
+            + SphereParticleFollowStep.UpdateGroupCount) % SphereParticleFollowStep.UpdateGroupCount);
         offsetX = spawn.PositionX - spawn.SourcePositionX;
         offsetY = spawn.PositionY - spawn.SourcePositionY;
         offsetZ = spawn.PositionZ - spawn.SourcePositionZ;
