@@ -99,7 +99,7 @@ public sealed class SphereParticleCrowding
 
         // The limit is 27 × 14 = 378. Ninety radius-1 neighbours make a radius-1 candidate crowded
         // (91 × about 4.19 ≈ 381), while 89 do not (≈ 377).
-        return stackedVolume > NeighborhoodVolume * 14f;
+        return stackedVolume > NeighborhoodVolume * MaximumStackedLayers;
     }
 
     // Radius whose volume equals the sphere's volume averaged over its life, with growth capped at
@@ -109,29 +109,29 @@ public sealed class SphereParticleCrowding
         var initialRadius = SphereParticleMotion.RadiusAt(startRadius, 0f, 0f);
         var linearRate = float.IsNaN(growthRate) ? 0f : Math.Max(growthRate, 0f);
         // Zero, negative or NaN growth, or a life that is not positive, keeps the initial radius.
-        if (linearRate == 0d || !(lifeSeconds > 0f)) return (float)initialRadius;
+        if (linearRate == 0d || !(lifeSeconds > 0f)) return initialRadius;
         if (double.IsPositiveInfinity(linearRate) || float.IsPositiveInfinity(lifeSeconds))
         {
-            return 2f;
+            return SphereParticleMotion.MaximumRadius;
         }
 
-        const double counted = 2d;
+        const double cappedRadius = SphereParticleMotion.MaximumRadius;
         // The time at which linear growth reaches the cap of 2, or the whole life if it never
         // does.
-        var startGrowing = Math.Min(lifeSeconds, (counted - initialRadius) / linearRate);
+        var growingSeconds = Math.Min(lifeSeconds, (cappedRadius - initialRadius) / linearRate);
         // This is the integral of r³ over the growing phase, where r = r0 + k·t. With r0 0.5, k
         // 0.5 and life 2: growth runs all 2 s, the integral is (1.5⁴ − 0.5⁴) / 2 = 2.5, and the
         // cube root of 2.5 / 2 is about 1.08.
         var growthAreaIntegral =
-            (Math.Pow(initialRadius + linearRate * startGrowing, 4) -
+            (Math.Pow(initialRadius + linearRate * growingSeconds, 4) -
              Math.Pow(initialRadius, 4)) /
             (4d * linearRate);
         // The capped phase adds 2³ for each remaining second of life.
-        var saturatedAreaIntegral = counted * counted * counted * (lifeSeconds - startGrowing);
+        var saturatedAreaIntegral = cappedRadius * cappedRadius * cappedRadius * (lifeSeconds - growingSeconds);
         return (float)Math.Clamp(
             Math.Cbrt((growthAreaIntegral + saturatedAreaIntegral) / lifeSeconds),
             initialRadius,
-            counted);
+            cappedRadius);
     }
 
     private static bool IsValid(double x, double y, double z, float radius)
