@@ -360,7 +360,7 @@ public static class SphereSmokeParticles
             ? replica.EnvironmentTemperature
             : EvaporationNeutralTemperature;
         // The amount is capped at 64 before temperature, buoyancy and matter are worked out.
-        float amount = Math.Min(SphereParticleMotion.NonNegativeFinite(replica.Amount), 64f);
+        float amount = Math.Min(SphereParticleMotion.NonNegativeFinite(replica.Amount), SmokeParcelLimits.MaximumAmount);
         float temperature = SmokeThermodynamics.Temperature(amount, replica.Energy, environment);
         // A non-finite temperature counts as the surrounding air's.
         if (!float.IsFinite(temperature)) temperature = environment;
@@ -409,8 +409,8 @@ public static class SphereSmokeParticles
         // After varying, the radius is clamped to the range 0.02 to 2.
         float radius = Math.Clamp(
             Vary(plan.StartRadius, plan.StartRadius * RadiusVarianceShare, random.NextDouble()),
-            InvisibleDepth,
-            2f);
+            SphereParticleMotion.SmallestVisibleRadius,
+            SphereParticleMotion.MaximumRadius);
         // Life is 75% to 100% of the plan, then clamped to 4–8 s.
         float life = Math.Clamp(
             plan.LifeLength * (1f - LifeVarianceShare * (float)random.NextDouble()),
