@@ -371,24 +371,24 @@ public static class SphereSmokeParticles
         float moistureShare = SphereParticleMotion.UnitShare(replica.MoistureContent);
         // Fraction of moisture condensed: 0 at 200 degrees and above, 1 at 60 and below.
         float steamShare = CondensedShare(temperature);
-        float vapourMatter = moistureShare * steamShare;
+        float steamContent = moistureShare * steamShare;
         // Uncondensed moisture is removed from the visible matter. With amount 40 and moisture 0.5
-        // at 130 degrees, the condensed share is 0.5, vapour matter is 0.25, and the total is 40 ×
+        // at 130 degrees, the condensed share is 0.5, steam content is 0.25, and the total is 40 ×
         // (1 − 0.25) = 30.
         float totalMatter = amount * (1 - moistureShare * (1 - steamShare));
-        // Continuing with soot 0.3 and no tar, solid is 0.55, so steam takes 0.25 / 0.55 ≈ 45% of
+        // Continuing with soot 0.3 and no tar, visible is 0.55, so steam takes 0.25 / 0.55 ≈ 45% of
         // the 30 and persistent matter about 55%.
-        float solidMatter = sootShare + tarShare + vapourMatter;
+        float visibleContent = sootShare + tarShare + steamContent;
         // When nothing is visible, both shares stay at zero, and so do both matters.
-        float vapourShareOfPersistent = solidMatter > 0 ? vapourMatter / solidMatter : 0f;
-        float persistentShareOfPersistent = solidMatter > 0 ? 1 - vapourShareOfPersistent : 0f;
+        float steamShareOfVisible = visibleContent > 0 ? steamContent / visibleContent : 0f;
+        float persistentShareOfVisible = visibleContent > 0 ? 1 - steamShareOfVisible : 0f;
         return new SmokeParcelAppearance
         {
             Amount = amount,
             Temperature = temperature,
             Buoyancy = FiniteOrZero(SmokeThermodynamics.Buoyancy(amount, replica.Energy, environment)),
-            PersistentMatter = totalMatter * persistentShareOfPersistent,
-            SteamMatter = totalMatter * vapourShareOfPersistent,
+            PersistentMatter = totalMatter * persistentShareOfVisible,
+            SteamMatter = totalMatter * steamShareOfVisible,
             SteamEvaporationSeconds = EvaporationSeconds(environment, replica.IsOutside),
             // Tar's share of the persistent soot and tar matter.
             TarShare = sootShare + tarShare > 0f ? tarShare / (sootShare + tarShare) : 0f
