@@ -150,11 +150,11 @@ public sealed class SphereSpawnSites
         // The sphere's centre must keep its whole radius inside the room
         // found here.
         double offset = Math.Min(spawnRoom - radius, MaximumSpawnOffset);
-        // site0 is siteScratch and stays valid only until the next SitePosition call.
-        Vec3d site0 = SitePosition(site, siteScratch);
-        positionX = site0.X + SpawnOffset(random, offset);
-        positionY = site0.Y + SpawnOffset(random, offset);
-        positionZ = site0.Z + SpawnOffset(random, offset);
+        // siteCenter is siteScratch and stays valid only until the next SitePosition call.
+        Vec3d siteCenter = SitePosition(site, siteScratch);
+        positionX = siteCenter.X + SpawnOffset(random, offset);
+        positionY = siteCenter.Y + SpawnOffset(random, offset);
+        positionZ = siteCenter.Z + SpawnOffset(random, offset);
         return true;
     }
 
