@@ -42,7 +42,7 @@ public sealed class SmokeParcelParticleSpawner
   readonly Vec3d parcelPositionScratch = new();
 
   readonly float cycleSeconds;
-  readonly SphereParticleSpawn[] batchRequests = new SphereParticleSpawn[24];
+  readonly SphereParticleSpawn[] batchRequests = new SphereParticleSpawn[SphereSmokeParticles.MaximumSpheresPerTick];
   int nextUnsortedReplicaIndex;
   int cycleStartIndex;
   int cycleVisited;
@@ -321,14 +321,14 @@ public sealed class SmokeParcelParticleSpawner
     for (var processed = 0; processed < count; processed++)
     {
       // 24 matches the batch array size, the most spheres one parcel may request.
-      if (!spheres.HasQueueRoomFor(24))
+      if (!spheres.HasQueueRoomFor(SphereSmokeParticles.MaximumSpheresPerTick))
         return;
       var parcelIndex = (cycleStartIndex + cycleVisited++) % activeParcelCount;
       nextUnsortedReplicaIndex = SmokeParcelReplicaSelection.NextStartIndex(
         parcelIndex, activeParcelCount);
       var replica = cycleReplicas[parcelIndex];
       if (!spawnElapsedByParcel.TryGetValue(replica.Handle, out var spawnElapsedSeconds))
-        spawnElapsedSeconds = 0.75f;
+        spawnElapsedSeconds = SphereSmokeParticles.InitialSpawnElapsed;
       var shouldSpawn = SphereSmokeParticles.ShouldSpawn(
         ref spawnElapsedSeconds, cycleStepSeconds, spawnRate);
       spawnElapsedByParcel[replica.Handle] = spawnElapsedSeconds;
