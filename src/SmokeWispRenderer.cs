@@ -101,7 +101,7 @@ public sealed class SmokeWispRenderer : IRenderer
         if (recheckClearance) secondsSinceClearance = 0;
         int count = FillInstances(player.CameraPos, recheckClearance);
         if (count == 0) return;
-        FrameBufferRef fbref = capi.Render.FrameBuffers[0];
+        FrameBufferRef fbref = capi.Render.FrameBuffers[(int)EnumFrameBuffer.Primary];
         // Only the written wisps are uploaded; the rest of the preallocated array is left as it
         // was.
         instanceBuffer.CustomFloats.Count = count * SmokeWisps.FloatsPerInstance;
@@ -232,7 +232,7 @@ public sealed class SmokeWispRenderer : IRenderer
     {
         // Capacity in floats, for example 1024 wisps times 11 floats is 11264.
         int capacity = MaximumWisps * SmokeWisps.FloatsPerInstance;
-        var part = new CustomMeshDataPartFloat {
+        return new CustomMeshDataPartFloat {
             Values = new float[capacity],
             Count = capacity,
             Instanced = true,
@@ -241,7 +241,6 @@ public sealed class SmokeWispRenderer : IRenderer
             InterleaveStride = SmokeWisps.FloatsPerInstance * 4,
             InterleaveOffsets = SmokeWisps.FloatInterleaveOffsets
         };
-        return part;
     }
 }
 
