@@ -91,7 +91,7 @@ public sealed class SmokeImmersionRenderer : IRenderer, IDisposable
 		shader = SphereParticleSystem.CompileShader(capi, ShaderName);
 		// Because a failed compile leaves both null, the frame's shader check also keeps the
 		// texture binder from being used while null.
-		shaderTextures = shader is null ? null : new SmokeShaderTextures(shader, ((ICoreAPI)capi).Logger);
+		shaderTextures = shader is null ? null : new SmokeShaderTextures(shader, capi.Logger);
 		return shader is not null;
 	}
 
