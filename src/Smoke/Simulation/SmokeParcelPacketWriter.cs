@@ -15,7 +15,7 @@ namespace RealSmoke.Smoke.Simulation
     {
         /// <summary>
         /// Counts only the packed record bytes; the header and field prefix are extra. With the
-        /// default and a record length of 64 bytes, a part holds 512 records.
+        /// default and a record length of 40 bytes, a part holds 819 records.
         /// </summary>
         public const int DefaultPartRecordByteBudget = 32 * 1024;
 
@@ -91,7 +91,7 @@ namespace RealSmoke.Smoke.Simulation
                 throw new ArgumentException("Parcel handles and sources must have matching counts.");
 
             // An empty interest set still yields one part, so the client always receives a header
-            // with the new revision and distance. For example, 1000 records at 512 per part give 2
+            // with the new revision and distance. For example, 1000 records at 819 per part give 2
             // parts.
             return Math.Max(1, (parcels.Count + RecordsPerPart - 1) / RecordsPerPart);
         }

@@ -199,7 +199,7 @@ public sealed partial class SmokeVoxelRegions
     }
 
     /// <summary>
-    /// Y-major layout, x fastest: index = (y*16 + z)*16 + x, so (1,2,3) gives 3*... = (2*16+3)*16+1
+    /// Y-major layout, x fastest: index = (y*16 + z)*16 + x, so (1,2,3) gives (2*16+3)*16+1
     /// = 561.
     /// </summary>
     private static int VoxelIndex(int x, int y, int z) =>
